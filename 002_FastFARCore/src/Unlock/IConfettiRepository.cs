@@ -1,0 +1,8 @@
+namespace FastFAR.Core.Unlock
+{
+    public interface IConfettiRepository
+    {
+        void Save(string confetti);
+        string Load();
+    }
+}

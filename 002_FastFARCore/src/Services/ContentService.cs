@@ -1,7 +1,6 @@
 using CommonLibrary.Extensions;
 using FastFAR.Core.Classes;
 using FastFAR.Core.Contracts.Persistence;
-using FastFAR.Core.Db;
 using FastFAR.Core.Repositories;
 using FastFAR.Core.Services.Content;
 using FastFAR.Core.Utility;

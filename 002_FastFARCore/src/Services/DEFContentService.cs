@@ -267,7 +267,7 @@ namespace FastFAR.Core.Services
             sb.AppendLine("<UL TYPE=DISC>");
             foreach (DSGenericRecord rec in records)
             {
-                string path = $"{contentPath.PathString}/{rec["tblTerms.ID"]}";
+                string path = $"{contentPath.PathString}/{rec["ID"]}";
 
                 var liValue = $"<LI><A class='content-reference-item' href=\"{path}\" style='text-decoration:none'>{rec["Term"]}</A></LI>";
                 sb.AppendLine(liValue);

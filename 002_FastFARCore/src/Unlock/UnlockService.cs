@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using System.Text.RegularExpressions;
 using CommonLibrary.Formatters;
 using CommonLibrary.Extensions;
-using FastFAR.Core.Contracts.Formatters;
 using FastFAR.Core.Utility;
 using System.Net;
 

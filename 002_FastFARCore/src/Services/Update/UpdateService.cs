@@ -38,7 +38,7 @@ namespace FastFAR.Core.Services.Update
         {
             // The lu parameter is the last update date, formatted with the second entry of
             // AppDateReleaseDateFormat.
-            string url = $"{Constants.RalreviaRootUrl}getupdates.asp" +
+            string url = $"{Constants.OrelRootUrl}getupdates.asp" +
                          "?sqlite=1" +
                          "&checkupdates=1" +
                          $"&lu={userSettingRepository.LastUpdateDate.Value.ToString(Constants.AppDateReleaseDateFormat[1])}";

@@ -1,0 +1,77 @@
+using System.Linq;
+using FastFAR.Core;
+using FastFAR.Core.Repositories;
+using FastFAR.Core.Utility;
+using Xunit;
+
+namespace FastFAR.Tests
+{
+    public class DataRulesTests
+    {
+        [Fact]
+        public void MainDatabaseIsKeptWhileRecentAndReplacedWhenOlder_UserDatabaseIsNeverReplaced()
+        {
+            using (var data = new CoreData())
+            {
+                data.Bookmarks.ToogleBookmark("91.119", "FARTOP/1/91/9119");
+                Assert.Equal(data.DataManager.GetPackageDbVersion(), data.DataManager.GetMainDbVersion());
+
+                new DataManager(data, data.Persistence).Connect();
+                Assert.Equal(2, data.Persistence.GetScalar<int>("SELECT COUNT(*) FROM FAR_SECTION"));
+
+                data.Persistence.ExecuteNonQuery("UPDATE VERSION SET VERSION = '1/1/2001 00:00:00'");
+                Assert.False(data.DataManager.IsMainDbRecent);
+                new DataManager(data, data.Persistence).Connect();
+                Assert.Equal(0, data.Persistence.GetScalar<int>("SELECT COUNT(*) FROM FAR_SECTION"));
+                Assert.True(data.DataManager.IsMainDbRecent);
+
+                data.Persistence.ExecuteNonQuery("UPDATE VERSION SET VERSION = 'not a date'");
+                Assert.Equal(0, data.DataManager.GetMainDbVersion());
+                Assert.False(data.DataManager.IsMainDbRecent);
+
+                Assert.Single(data.Bookmarks.GetBookmarks());
+            }
+        }
+
+        [Fact]
+        public void SettingsSurviveANewRepositoryOnTheSameFile()
+        {
+            using (var data = new CoreData())
+            {
+                Assert.Equal(3, data.Settings.FontSize);
+                Assert.True(data.Settings.NavigateInBookmarkMode);
+                Assert.Equal(AutoUpdate.Month, data.Settings.AutoUpdatePeriod);
+
+                data.Settings.FontSize = 5;
+                data.Settings.FontSize = 6;
+                data.Settings.NavigateInBookmarkMode = false;
+                data.Settings.FontFamily = "Georgia";
+                data.Settings.AutoUpdatePeriod = AutoUpdate.Day;
+
+                var again = new UserSettingRepository(data.Persistence);
+                Assert.Equal(6, again.FontSize);
+                Assert.False(again.NavigateInBookmarkMode);
+                Assert.Equal("Georgia", again.FontFamily);
+                Assert.Equal(AutoUpdate.Day, again.AutoUpdatePeriod);
+                Assert.Equal(1, data.Persistence.Context["USER"].GetScalar<int>("SELECT COUNT(*) FROM SETTING WHERE NAME = 'FONT_SIZE'"));
+            }
+        }
+
+        [Fact]
+        public void ToogleBookmarkAddsThenRemoves()
+        {
+            using (var data = new CoreData())
+            {
+                Assert.True(data.Bookmarks.ToogleBookmark("91.119", "FARTOP/1/91/9119"));
+                Assert.True(data.Bookmarks.IsSectionBookmarked("FARTOP/1/91/9119"));
+                Assert.False(data.Bookmarks.IsSectionBookmarked("FARTOP/1/91/9103"));
+                var bookmark = data.Bookmarks.GetBookmarks().Single();
+                Assert.Equal("91.119", bookmark.Name);
+                Assert.Equal("FARTOP/1/91/9119", bookmark.Description);
+
+                Assert.False(data.Bookmarks.ToogleBookmark("91.119", "FARTOP/1/91/9119"));
+                Assert.Empty(data.Bookmarks.GetBookmarks());
+            }
+        }
+    }
+}

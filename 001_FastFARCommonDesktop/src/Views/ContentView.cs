@@ -220,11 +220,11 @@ namespace FastFAR.Common.Desktop.Views
                     break;
 
                 case "AVTOP":
-                    this.currentDocuments = this.contentService.GetDocumentsForPath(this.currentContentPath, DocumentType.Advisory).ToList();
+                    this.currentDocuments = this.contentService.GetDocumentsForPath(this.currentContentPath, DocumentType.AviationLibrary).ToList();
                     break;
 
                 case "TSOTOP":
-                    this.currentDocuments = this.contentService.GetDocumentsForPath(this.currentContentPath, DocumentType.Tso).ToList();
+                    this.currentDocuments = this.contentService.GetDocumentsForPath(this.currentContentPath, DocumentType.AC).ToList();
                     break;
 
                 // These roots open modal windows and leave currentContent empty.
@@ -243,7 +243,7 @@ namespace FastFAR.Common.Desktop.Views
 
             var contentType = this.contentService.GetContentType(this.currentContentPath);
 
-            if (contentType == ContentType.Content)
+            if (contentType == ContentType.Html)
             {
                 DSCallConfig.SetMethod("contentView_UpdateContent")
                     .AddParam("content", this.currentContent)
@@ -259,7 +259,7 @@ namespace FastFAR.Common.Desktop.Views
                         .Run(this);
                 }
             }
-            else if (contentType == ContentType.Advisory)
+            else if (contentType == ContentType.Documents)
             {
                 // A single document already on disk opens directly. Otherwise the service may ask
                 // for an in-app download, which still checks the unlock state first.
@@ -267,8 +267,8 @@ namespace FastFAR.Common.Desktop.Views
                 {
                     var document = this.currentDocuments.First();
 
-                    var path = this.documentService.GetDocumentPath(this.currentDocuments.First());
-                    this.ShowLocalDocument(path, document.Name);
+                    var documentPath = this.documentService.GetDocumentPath(this.currentDocuments.First());
+                    this.ShowLocalDocument(documentPath, document.Name);
                 }
                 else if (this.contentService.ShouldShowDownloadDocument(this.currentDocuments))
                 {

@@ -2,11 +2,7 @@ using CommonLibrary;
 using DSWebAppFramework.Common;
 
 using FastFAR.Common.Desktop.Helpers;
-using FastFAR.Common.Desktop.ServiceImplementations;
-using FastFAR.Common.Desktop.Services;
 using FastFAR.Core;
-using FastFAR.Core.Domain;
-using FastFAR.Core.Models;
 using FastFAR.Core.Repositories;
 using FastFAR.Core.Services.Update;
 using FastFAR.Core.Utility;
@@ -94,7 +90,7 @@ namespace FastFAR.Common.Desktop.Views
             switch (status)
             {
                 //during the update we just keep reporting a progressing status
-                case UpdateStatus.InProgress:
+                case UpdateStatus.Working:
                     // Sends the message to the view's script function by name; renaming that
                     // function breaks progress display silently. progressValue is not passed on.
                     DSCallConfig.SetMethod("updatesView_SetStatus")
@@ -103,8 +99,8 @@ namespace FastFAR.Common.Desktop.Views
                     break;
 
                 //final status
-                case UpdateStatus.Error:
-                case UpdateStatus.Complete:
+                case UpdateStatus.Failed:
+                case UpdateStatus.Completed:
                     base.ShowConfirmationDialog(
                         "Updates",
                         message,

@@ -338,7 +338,7 @@ namespace FastFAR.Core.Services.Content
                 var document = new Document()
                 {
                     Id = group.Key,
-                    Name = GetPropertyValue(group, "TITLE"),
+                    Name = (GetPropertyValue(group, "TITLE") ?? string.Empty).RemoveHtmlLinebreaks(),
                     ChapterTitle = GetPropertyValue(group, "CHAPTERTITLE"),
                     Code = GetPropertyValue(group, "DOCCODE"),
                     PublicationDate = GetPropertyValue(group, "PUBDATE"),

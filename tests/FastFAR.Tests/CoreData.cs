@@ -46,6 +46,23 @@ namespace FastFAR.Tests
             persistence.ExecuteNonQuery("INSERT INTO tblTermsDefinitions VALUES (7, 1)");
         }
 
+        /// <summary>
+        /// A folder of two handbooks in the library, an AC and a TSO, with a thumbnail, a logo and full text.
+        /// </summary>
+        public static void AddLibraryRows(DSPersistence persistence)
+        {
+            AddContentRows(persistence);
+            persistence.ExecuteNonQuery("INSERT INTO DOCUMENTS VALUES (100,1,0,1,NULL),(101,1,1,1,2048),(102,1,1,1,NULL),(200,2,1,1,NULL),(300,4,1,1,NULL)");
+            persistence.ExecuteNonQuery("INSERT INTO DOCUMENTTREE VALUES (100,0),(101,100),(102,100),(200,0),(300,0)");
+            persistence.ExecuteNonQuery("INSERT INTO DOCUMENTDATA VALUES (100,1,'Handbooks'),(101,1,'Pilot Handbook<br>of Knowledge'),(101,6,'http://www.faa.example/phak.pdf')," +
+                "(102,1,'Flying Handbook'),(102,6,'http://www.faa.example/afh.pdf'),(200,1,'Aviation Weather'),(200,2,'00-6B'),(200,6,'http://www.faa.example/ac.pdf')," +
+                "(300,1,'Locator Transmitters'),(300,2,'TSO-C126'),(300,6,'http://www.faa.example/tso.pdf')");
+            persistence.ExecuteNonQuery("INSERT INTO DOCUMENTIMAGES VALUES (101, ?)", new byte[] { 0xFF, 0xD8, 0xFF });
+            persistence.ExecuteNonQuery("INSERT INTO LOGOS VALUES (1, 'faa.png', ?)", new byte[] { 0x89, 0x50, 0x4E, 0x47 });
+            persistence.ExecuteNonQuery("INSERT INTO DOCUMENTLOGOS VALUES (200, 1)");
+            persistence.ExecuteNonQuery("INSERT INTO DOCUMENTFULLTEXT VALUES (101, 12, 'Density altitude is pressure altitude corrected for temperature.')");
+        }
+
         public override string ApplicationName => "FastFAR";
 
         public override string ApplicationVersion => "1.0.0.0";

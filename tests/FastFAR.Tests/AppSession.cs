@@ -1,0 +1,186 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using DSWebAppFramework.Common;
+using FastFAR.Common.Desktop;
+using FastFAR.Core.Persistence;
+using FastFAR.Core.Utility;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace FastFAR.Tests
+{
+    /// <summary>
+    /// The real program on a data folder of its own: FFWindow runs on its own UI thread, page events go
+    /// in as the page sends them and the page's lines are read back. Disposing ends the input, which
+    /// closes the window as the user would.
+    /// </summary>
+    public class AppSession : IDisposable
+    {
+        private static readonly TimeSpan Wait = TimeSpan.FromSeconds(20);
+
+        /// <summary>
+        /// One UI thread for every session, as in the program: Mono posts all async continuations to
+        /// the UI thread that first needed them.
+        /// </summary>
+        private static readonly Control Ui = StartUiThread();
+
+        private readonly BlockingCollection<string> input = new BlockingCollection<string>();
+        private readonly PageLines output = new PageLines();
+        private readonly ManualResetEvent closed = new ManualResetEvent(false);
+        private int next;
+
+        public readonly string BaseDataPath = Path.Combine(Path.GetTempPath(), "fastfar-tests", Guid.NewGuid().ToString("N"));
+        public FFWindow Window { get; private set; }
+
+        /// <summary>
+        /// What the main page got at start: contentView_Initialize's parameters.
+        /// </summary>
+        public JObject Start { get; }
+
+        public string DataFolder => Path.Combine(BaseDataPath, "SellaNia", "FastFAR");
+
+        /// <summary>
+        /// Installs the shipped content database with the given rows before the program starts.
+        /// </summary>
+        public AppSession(Action<DSPersistence> content = null)
+        {
+            Directory.CreateDirectory(DataFolder);
+            var mainDb = Path.Combine(DataFolder, Constants.MainDbName);
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Assets", "main.db"), mainDb);
+            var persistence = new DSPersistence();
+            persistence.SetDB(mainDb);
+            (content ?? CoreData.AddContentRows)(persistence);
+
+            DSResources.BaseDataPath = BaseDataPath;
+            DSPage.Input = new QueueReader(input);
+            DSPage.Output = output;
+            Ui.Invoke(new Action(() =>
+            {
+                Window = new FFWindow();
+                Window.FormClosed += (sender, e) => closed.Set();
+                Window.Show();
+            }));
+            Start = NextPage("contentView_Initialize");
+        }
+
+        public void Send(string pageEvent)
+        {
+            input.Add(pageEvent);
+        }
+
+        /// <summary>
+        /// The next line, after the last one taken, that starts with the prefix.
+        /// </summary>
+        public string Next(string prefix)
+        {
+            return output.WaitFor(ref next, line => line.StartsWith(prefix), Wait)
+                ?? throw new Xunit.Sdk.XunitException("No line starting with '" + prefix + "' in:\n" + output);
+        }
+
+        /// <summary>
+        /// The parameters of the next call of the page function.
+        /// </summary>
+        public JObject NextPage(string function)
+        {
+            var line = Next("page " + function + " ");
+            return JObject.Parse(line.Substring(("page " + function + " ").Length));
+        }
+
+        public bool Ended(TimeSpan wait)
+        {
+            return closed.WaitOne(wait);
+        }
+
+        public void Dispose()
+        {
+            input.CompleteAdding();
+            var ended = Ended(Wait);
+            if (!ended)
+                Ui.Invoke(new Action(Window.Dispose));
+            Assert.True(ended, "the window did not close:\n" + output);
+            Directory.Delete(BaseDataPath, true);
+        }
+
+        private static Control StartUiThread()
+        {
+            Control control = null;
+            var ready = new ManualResetEvent(false);
+            var thread = new Thread(() =>
+            {
+                control = new Control();
+                control.CreateControl();
+                ready.Set();
+                Application.Run();
+            }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            ready.WaitOne();
+            return control;
+        }
+
+        private class QueueReader : TextReader
+        {
+            private readonly BlockingCollection<string> lines;
+
+            public QueueReader(BlockingCollection<string> lines)
+            {
+                this.lines = lines;
+            }
+
+            public override string ReadLine()
+            {
+                return lines.TryTake(out var line, Timeout.Infinite) ? line : null;
+            }
+        }
+
+        private class PageLines : TextWriter
+        {
+            private readonly List<string> lines = new List<string>();
+
+            public override Encoding Encoding => Encoding.UTF8;
+
+            public override void WriteLine(string value)
+            {
+                lock (lines)
+                {
+                    lines.Add(value);
+                    Monitor.PulseAll(lines);
+                }
+            }
+
+            public string WaitFor(ref int next, Func<string, bool> match, TimeSpan wait)
+            {
+                var deadline = DateTime.UtcNow + wait;
+                lock (lines)
+                {
+                    while (true)
+                    {
+                        for (int i = next; i < lines.Count; i++)
+                        {
+                            if (match(lines[i]))
+                            {
+                                next = i + 1;
+                                return lines[i];
+                            }
+                        }
+                        var left = deadline - DateTime.UtcNow;
+                        if (left <= TimeSpan.Zero || !Monitor.Wait(lines, left))
+                            return null;
+                    }
+                }
+            }
+
+            public override string ToString()
+            {
+                lock (lines)
+                    return string.Join("\n", lines.Select(l => l.Length > 300 ? l.Substring(0, 300) + "..." : l));
+            }
+        }
+    }
+}

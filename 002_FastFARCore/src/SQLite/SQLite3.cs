@@ -45,9 +45,6 @@ namespace SQLite
         [DllImport(Library, EntryPoint = "sqlite3_finalize")]
         public static extern int Finalize(IntPtr statement);
 
-        [DllImport(Library, EntryPoint = "sqlite3_bind_parameter_count")]
-        public static extern int BindParameterCount(IntPtr statement);
-
         [DllImport(Library, EntryPoint = "sqlite3_bind_null")]
         public static extern int BindNull(IntPtr statement, int index);
 

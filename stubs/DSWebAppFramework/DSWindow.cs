@@ -127,12 +127,10 @@ namespace DSWebAppFramework
             while ((line = DSPage.Input.ReadLine()) != null)
             {
                 line = line.Trim();
-                if (line.Length == 0 || AnswerDialog(line))
-                    continue;
-                loaded.WaitOne();
+                if (line.Length > 0)
+                    RunPageEvent(line);
                 if (IsDisposed)
                     return;
-                RunPageEvent(line);
             }
 
             inputEnded = true;
@@ -155,6 +153,8 @@ namespace DSWebAppFramework
                 var name = split < 0 ? line : line.Substring(0, split);
                 var args = split < 0 ? new JArray() : JArray.Parse(line.Substring(split + 1));
 
+                // Until the window has loaded (a question may come first), and then for a while, the
+                // line waits for a view that has the method or a dialog that has the button.
                 DSView view = null;
                 MethodInfo method = null;
                 var deadline = DateTime.UtcNow + ViewWait;
@@ -162,6 +162,8 @@ namespace DSWebAppFramework
                 {
                     if (args.Count == 0 && AnswerDialog(name))
                         return;
+                    if (!loaded.WaitOne(0))
+                        deadline = DateTime.UtcNow + ViewWait;
                     lock (views)
                         view = views.LastOrDefault(v => PageMethod(v, name, args.Count) != null);
                     method = view == null ? null : PageMethod(view, name, args.Count);

@@ -30,9 +30,9 @@ namespace FastFAR.Tests
         /// </summary>
         private static readonly Control Ui = StartUiThread();
 
-        private readonly BlockingCollection<string> input = new BlockingCollection<string>();
-        private readonly PageLines output = new PageLines();
-        private readonly ManualResetEvent closed = new ManualResetEvent(false);
+        private BlockingCollection<string> input;
+        private PageLines output;
+        private ManualResetEvent closed;
         private int next;
 
         public readonly string BaseDataPath = Path.Combine(Path.GetTempPath(), "fastfar-tests", Guid.NewGuid().ToString("N"));
@@ -41,7 +41,7 @@ namespace FastFAR.Tests
         /// <summary>
         /// What the main page got at start: contentView_Initialize's parameters.
         /// </summary>
-        public JObject Start { get; }
+        public JObject Start { get; private set; }
 
         public string DataFolder => Path.Combine(BaseDataPath, "SellaNia", "FastFAR");
 
@@ -56,17 +56,52 @@ namespace FastFAR.Tests
             var persistence = new DSPersistence();
             persistence.SetDB(mainDb);
             (content ?? CoreData.AddContentRows)(persistence);
+            Open();
+        }
 
+        /// <summary>
+        /// Starts the program again on the same data folder.
+        /// </summary>
+        public void Restart()
+        {
+            Close();
+            Open();
+        }
+
+        /// <summary>
+        /// Ends the input, which closes the window as the user would.
+        /// </summary>
+        public void Close()
+        {
+            input.CompleteAdding();
+            var ended = Ended(Wait);
+            if (!ended)
+                Ui.Invoke(new Action(Window.Dispose));
+            Assert.True(ended, "the window did not close:\n" + output);
+        }
+
+        private void Open()
+        {
+            input = new BlockingCollection<string>();
+            output = new PageLines();
+            closed = new ManualResetEvent(false);
+            next = 0;
+            // Each run starts as a new process does, with no database registered yet.
+            DSPersistence.dbPathHolder.Clear();
             DSResources.BaseDataPath = BaseDataPath;
             DSPage.Input = new QueueReader(input);
             DSPage.Output = output;
-            Ui.Invoke(new Action(() =>
+            var shown = Ui.BeginInvoke(new Action(() =>
             {
                 Window = new FFWindow();
                 Window.FormClosed += (sender, e) => closed.Set();
                 Window.Show();
             }));
+            Assert.True(shown.AsyncWaitHandle.WaitOne(Wait), "the window did not open:\n" + output);
+            Ui.EndInvoke(shown);
             Start = NextPage("contentView_Initialize");
+            // The start's sync (auto-sync is on) ends before the test goes on.
+            Next("progress hidden");
         }
 
         public void Send(string pageEvent)
@@ -99,11 +134,7 @@ namespace FastFAR.Tests
 
         public void Dispose()
         {
-            input.CompleteAdding();
-            var ended = Ended(Wait);
-            if (!ended)
-                Ui.Invoke(new Action(Window.Dispose));
-            Assert.True(ended, "the window did not close:\n" + output);
+            Close();
             Directory.Delete(BaseDataPath, true);
         }
 
@@ -120,7 +151,7 @@ namespace FastFAR.Tests
             }) { IsBackground = true };
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
-            ready.WaitOne();
+            Assert.True(ready.WaitOne(Wait), "the UI thread did not start");
             return control;
         }
 

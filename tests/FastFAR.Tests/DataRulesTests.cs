@@ -1,6 +1,8 @@
+using System;
 using System.Linq;
 using FastFAR.Core;
 using FastFAR.Core.Repositories;
+using FastFAR.Core.Services.Update;
 using FastFAR.Core.Utility;
 using Xunit;
 
@@ -71,6 +73,27 @@ namespace FastFAR.Tests
 
                 Assert.False(data.Bookmarks.ToogleBookmark("91.119", "FARTOP/1/91/9119"));
                 Assert.Empty(data.Bookmarks.GetBookmarks());
+            }
+        }
+    
+        [Fact]
+        public void AutomaticUpdateCheckIsDueOncePerPeriod()
+        {
+            using (var data = new CoreData())
+            {
+                var updates = new UpdateService(data.DataManager, data.Settings, null);
+                Assert.False(updates.ShouldCheckForUpdates());
+
+                data.Settings.AutoUpdatePeriod = AutoUpdate.Day;
+                data.Settings.LastCheckForUpdate = DateTime.Today.AddDays(-1);
+                Assert.True(updates.ShouldCheckForUpdates());
+                Assert.False(updates.ShouldCheckForUpdates());
+
+                data.Settings.AutoUpdatePeriod = AutoUpdate.Month;
+                data.Settings.LastCheckForUpdate = DateTime.Today.AddDays(-30);
+                Assert.False(updates.ShouldCheckForUpdates());
+                data.Settings.LastCheckForUpdate = DateTime.Today.AddDays(-31);
+                Assert.True(updates.ShouldCheckForUpdates());
             }
         }
     }

@@ -27,7 +27,7 @@ namespace DSWebAppFramework
         private readonly ManualResetEvent loaded = new ManualResetEvent(false);
         private EventHandler loading, closing;
         private volatile bool inputEnded;
-        private bool closeAllowed;
+        private bool asking, closeRequested;
 
         static DSWindow()
         {
@@ -103,20 +103,33 @@ namespace DSWebAppFramework
         }
 
         /// <summary>
-        /// The user's request to close goes to the Closing handlers; the window closes only when one of
-        /// them calls Close().
+        /// The user's request to close, as the title bar's X makes it, on the UI thread: the Closing
+        /// handlers are asked, and the window closes only when one of them calls Close(). A request made
+        /// while they are still asking waits for their answer, then asks again.
         /// </summary>
+        public void RequestClose()
+        {
+            if (asking)
+            {
+                closeRequested = true;
+                return;
+            }
+            asking = true;
+            closing?.Invoke(this, EventArgs.Empty);
+            asking = false;
+            if (closeRequested && !IsDisposed)
+            {
+                closeRequested = false;
+                BeginInvoke(new Action(RequestClose));
+            }
+        }
+
         protected override void OnFormClosing(FormClosingEventArgs e)
         {
-            if (!closeAllowed)
+            if (!asking)
             {
                 e.Cancel = true;
-                BeginInvoke(new Action(() =>
-                {
-                    closeAllowed = true;
-                    closing?.Invoke(this, EventArgs.Empty);
-                    closeAllowed = false;
-                }));
+                BeginInvoke(new Action(RequestClose));
             }
             base.OnFormClosing(e);
         }
@@ -142,7 +155,7 @@ namespace DSWebAppFramework
             Invoke(new Action(() => { }));
             while (OpenDialogs().Length > 0)
                 Thread.Sleep(100);
-            BeginInvoke(new Action(Close));
+            BeginInvoke(new Action(RequestClose));
         }
 
         private void RunPageEvent(string line)

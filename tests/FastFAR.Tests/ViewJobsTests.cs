@@ -283,14 +283,14 @@ namespace FastFAR.Tests
         {
             using (var app = new AppSession())
             {
-                app.Window.BeginInvoke(new Action(app.Window.Close));
+                app.Window.BeginInvoke(new Action(app.Window.RequestClose));
                 Assert.Contains("\"caption\":\"FastFAR\"", app.Next("dialog "));
                 app.Send("No");
                 app.Send(Open("GOHOME"));
                 Assert.Equal("Home", (string)app.NextPage("contentView_UpdateContent")["title"]);
                 Assert.False(app.Ended(TimeSpan.Zero));
 
-                app.Window.BeginInvoke(new Action(app.Window.Close));
+                app.Window.BeginInvoke(new Action(app.Window.RequestClose));
                 app.Next("dialog ");
                 app.Send("Yes");
                 Assert.True(app.Ended(TimeSpan.FromSeconds(10)));

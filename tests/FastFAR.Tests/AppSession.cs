@@ -3,6 +3,8 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -25,10 +27,28 @@ namespace FastFAR.Tests
         private static readonly TimeSpan Wait = TimeSpan.FromSeconds(20);
 
         /// <summary>
+        /// Xvfb resets when its last client leaves, and a connection made during the reset fails: a
+        /// program that exits, or System.Drawing opening the display for its DPI and closing it again,
+        /// can reset it under the window's connection. The tests hold a connection of their own from
+        /// the time they load, so no connection after it meets a reset.
+        /// </summary>
+        private static readonly IntPtr Display = HoldDisplay();
+
+        /// <summary>
         /// One UI thread for every session, as in the program: Mono posts all async continuations to
         /// the UI thread that first needed them.
         /// </summary>
         private static readonly Control Ui = StartUiThread();
+
+        /// <summary>
+        /// The display is held and the UI thread started when the tests load, before any test starts
+        /// a program.
+        /// </summary>
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void StartWithTheTests()
+        {
+            RuntimeHelpers.RunClassConstructor(typeof(AppSession).TypeHandle);
+        }
 
         private BlockingCollection<string> input;
         private PageLines output;
@@ -138,20 +158,44 @@ namespace FastFAR.Tests
             Directory.Delete(BaseDataPath, true);
         }
 
+        private static IntPtr HoldDisplay()
+        {
+            var display = IntPtr.Zero;
+            for (var tries = 0; Environment.OSVersion.Platform == PlatformID.Unix && display == IntPtr.Zero && tries < 50; tries++)
+            {
+                display = XOpenDisplay(IntPtr.Zero);
+                if (display == IntPtr.Zero)
+                    Thread.Sleep(100);
+            }
+            return display;
+        }
+
+        [DllImport("libX11")]
+        private static extern IntPtr XOpenDisplay(IntPtr name);
+
         private static Control StartUiThread()
         {
             Control control = null;
+            Exception failure = null;
             var ready = new ManualResetEvent(false);
             var thread = new Thread(() =>
             {
-                control = new Control();
-                control.CreateControl();
+                try
+                {
+                    control = new Control();
+                    control.CreateControl();
+                }
+                catch (Exception e)
+                {
+                    failure = e;
+                }
                 ready.Set();
                 Application.Run();
             }) { IsBackground = true };
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
             Assert.True(ready.WaitOne(Wait), "the UI thread did not start");
+            Assert.True(failure == null, "the UI thread did not start: " + failure);
             return control;
         }
 
@@ -213,5 +257,16 @@ namespace FastFAR.Tests
                     return string.Join("\n", lines.Select(l => l.Length > 300 ? l.Substring(0, 300) + "..." : l));
             }
         }
+    }
+}
+
+namespace System.Runtime.CompilerServices
+{
+    /// <summary>
+    /// The compiler's module initializer attribute, which .NET Framework 4.8 does not define.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Method, Inherited = false)]
+    internal sealed class ModuleInitializerAttribute : Attribute
+    {
     }
 }

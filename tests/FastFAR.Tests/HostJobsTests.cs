@@ -221,8 +221,9 @@ namespace FastFAR.Tests
                 program.StandardInput.Write(input);
                 program.StandardInput.Close();
                 var output = program.StandardOutput.ReadToEndAsync();
-                if (!output.Wait(TimeSpan.FromSeconds(60)))
+                if (!program.WaitForExit(60000))
                     program.Kill();
+                output.Wait();
                 Directory.Delete(home, true);
                 return output.Result;
             }

@@ -141,11 +141,12 @@ namespace FastFAR.Tests
         /// <summary>
         /// The parameters of the next call of the page function.
         /// </summary>
-        public JObject NextPage(string function)
-        {
-            var line = Next("page " + function + " ");
-            return JObject.Parse(line.Substring(("page " + function + " ").Length));
-        }
+        public JObject NextPage(string function) => NextObject("page " + function);
+
+        /// <summary>
+        /// The JSON object of the next line that starts with the kind ("message", "confirm", ...).
+        /// </summary>
+        public JObject NextObject(string kind) => JObject.Parse(Next(kind + " ").Substring(kind.Length + 1));
 
         public bool Ended(TimeSpan wait)
         {

@@ -24,8 +24,6 @@ namespace FastFAR.Tests
 
         private static string Bookmark(string path) => "ContentView_BookmarkSection [\"BOOKMARK/" + path + "\", false]";
 
-        private static JObject Dialog(AppSession app, string kind) => JObject.Parse(app.Next(kind + " ").Substring(kind.Length + 1));
-
         private static string[] BookmarkNames(AppSession app)
         {
             app.Send("ContentView_UpdateBookmarks");
@@ -56,16 +54,16 @@ namespace FastFAR.Tests
                 using (new HostServer("--update-db", offer))
                 {
                     app.Send(Open("UPDATES"));
-                    Assert.Contains("Your FastFAR data is up to date!", (string)Dialog(app, "confirm")["message"]);
+                    Assert.Contains("Your FastFAR data is up to date!", (string)app.NextObject("confirm")["message"]);
                     app.Send("UpdatesView_OKCallback [0]");
                     app.Next("view UpdatesView closed");
 
                     Offer(app.BaseDataPath, "6/30/2026 00:00:00");
                     app.Send(Open("UPDATES"));
-                    Assert.Equal("UpdatesView_UpdatesAvailableCallback", (string)Dialog(app, "confirm")["callback"]);
+                    Assert.Equal("UpdatesView_UpdatesAvailableCallback", (string)app.NextObject("confirm")["callback"]);
                     app.Send("UpdatesView_UpdatesAvailableCallback [0]");
                     Assert.StartsWith("Downloading file...", (string)app.NextPage("updatesView_SetStatus")["message"]);
-                    Assert.Equal("Excellent! Updates were successfully downloaded and applied.", (string)Dialog(app, "confirm")["message"]);
+                    Assert.Equal("Excellent! Updates were successfully downloaded and applied.", (string)app.NextObject("confirm")["message"]);
                 }
 
                 app.Send(Open("FARTOP"));
@@ -86,10 +84,10 @@ namespace FastFAR.Tests
                 using (new HostServer("--update-db", offer))
                 {
                     app.Send(Open("UPDATES"));
-                    Assert.Equal("UpdatesView_UpdatesAvailableCallback", (string)Dialog(app, "confirm")["callback"]);
+                    Assert.Equal("UpdatesView_UpdatesAvailableCallback", (string)app.NextObject("confirm")["callback"]);
                     File.Delete(offer);
                     app.Send("UpdatesView_UpdatesAvailableCallback [0]");
-                    var failed = Dialog(app, "confirm");
+                    var failed = app.NextObject("confirm");
                     Assert.Contains("404", (string)failed["message"]);
                     Assert.Equal("UpdatesView_OKCallback", (string)failed["callback"]);
                 }
@@ -106,7 +104,7 @@ namespace FastFAR.Tests
                 first.Send(Bookmark("FARTOP/1/91/9119"));
                 first.Send(Open("DSCLOUD"));
                 first.Send(SignIn("pilot@example.com", "wrong"));
-                Assert.Equal("The email address or password is not correct.", (string)Dialog(first, "message")["message"]);
+                Assert.Equal("The email address or password is not correct.", (string)first.NextObject("message")["message"]);
                 first.Send("CloudAccountView_Loaded");
                 Assert.False((bool)first.NextPage("cloudAccountView_Initialize")["isLoggedIn"]);
                 first.Send(SignIn("pilot@example.com", "secret"));
@@ -129,7 +127,7 @@ namespace FastFAR.Tests
 
                 first.Send(Open("DSCLOUD"));
                 first.Send("CloudAccountView_LogOut");
-                Assert.Equal(Constants.LogoutSuccessfull, (string)Dialog(first, "message")["message"]);
+                Assert.Equal(Constants.LogoutSuccessfull, (string)first.NextObject("message")["message"]);
                 Assert.False((bool)first.NextPage("contentView_RaldaviaCloud")["isLoggedIn"]);
             }
         }
@@ -141,7 +139,7 @@ namespace FastFAR.Tests
             {
                 app.Send(Open("DSCLOUD"));
                 app.Send(SignIn("pilot@example.com", "secret"));
-                Assert.Equal(Constants.CloudReachabilityMessage, (string)Dialog(app, "message")["message"]);
+                Assert.Equal(Constants.CloudReachabilityMessage, (string)app.NextObject("message")["message"]);
             }
         }
 

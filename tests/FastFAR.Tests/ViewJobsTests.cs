@@ -242,14 +242,14 @@ namespace FastFAR.Tests
             using (var app = new AppSession(CoreData.AddLibraryRows))
             {
                 app.Send("ContentView_DownloadDocumentInApp [101]");
-                var offer = JObject.Parse(app.Next("confirm ").Substring("confirm ".Length));
+                var offer = app.NextObject("confirm");
                 Assert.Equal("ContentView_UnlockDialogCallback", (string)offer["callback"]);
                 Assert.Equal(new[] { "Close", "Unlock" }, offer["buttons"].Select(b => (string)b).ToArray());
 
                 // With automatic download on, opening a single document makes the same offer.
                 app.Send("ContentView_PdfAutoDownloadChanged");
                 app.Send(Open("AVTOP/100/102"));
-                Assert.Equal("ContentView_UnlockDialogCallback", (string)JObject.Parse(app.Next("confirm ").Substring("confirm ".Length))["callback"]);
+                Assert.Equal("ContentView_UnlockDialogCallback", (string)app.NextObject("confirm")["callback"]);
 
                 app.Send("ContentView_UnlockDialogCallback [1]");
                 app.Next("view UnlockView shown");
@@ -266,7 +266,7 @@ namespace FastFAR.Tests
                 app.Send("ShowUnlockView");
                 app.Next("page unlockView_Initialize");
                 app.Send("UnlockView_ProcessConfetti [\"FFF-1234-5678\"]");
-                Assert.Equal(Constants.NotValidConfettiAlert, (string)JObject.Parse(app.Next("message ").Substring("message ".Length))["message"]);
+                Assert.Equal(Constants.NotValidConfettiAlert, (string)app.NextObject("message")["message"]);
                 app.Send("UnlockView_ProcessConfetti [\"LOCK\"]");
                 Assert.Contains("Relock of app SUCCESSFUL", app.Next("message "));
                 app.Send("UnlockView_BuyNow");

@@ -27,6 +27,10 @@ namespace FastFAR.Tests
                 var opening = far.FormatBodyText("(a) First.\n(b) Second.");
                 Assert.StartsWith("<p>(a)", opening);
                 Assert.Contains("<P>(b)", opening);
+
+                // Each bracketed note gets a grey box of its own; the text between stays outside.
+                var notes = far.FormatBodyText("(a) See [Note one] and then [Note two].");
+                Assert.Contains("[Note one]</div> and then <div", notes);
             }
         }
 
@@ -54,6 +58,8 @@ namespace FastFAR.Tests
                 Assert.Contains("href='FARTOP/1/91/9103'", page.Content);
                 var terms = await content.GetSearchContentAsync("altitude", ContentVariant.DEF, 0);
                 Assert.Contains("href='DEFTOP/1/A/7'", terms.Content);
+
+                Assert.Contains("href='FARTOP/1/91/9103'", await content.SearchAsync("91.103"));
             }
         }
     }

@@ -1,5 +1,11 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
 using FastFAR.Core;
 using FastFAR.Core.Repositories;
 using FastFAR.Core.Services.Update;
@@ -76,6 +82,43 @@ namespace FastFAR.Tests
             }
         }
     
+        [Fact]
+        public async Task AnUpdateArchiveThatDoesNotUnpackIsReportedAndTheContentDatabaseIsKept()
+        {
+            using (var data = new CoreData())
+            {
+                // The update host, reached through the proxy setting, answers with a file that is not gzip.
+                var host = new TcpListener(IPAddress.Loopback, 0);
+                host.Start();
+                var previousProxy = WebRequest.DefaultWebProxy;
+                WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + ((IPEndPoint)host.LocalEndpoint).Port);
+                var answered = Task.Run(() =>
+                {
+                    using (var client = host.AcceptTcpClient())
+                    using (var stream = client.GetStream())
+                    {
+                        var request = new StreamReader(stream);
+                        while (!string.IsNullOrEmpty(request.ReadLine())) { }
+                        var reply = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 14\r\nConnection: close\r\n\r\nnot an archive");
+                        stream.Write(reply, 0, reply.Length);
+                    }
+                });
+                try
+                {
+                    var statuses = new List<UpdateStatus>();
+                    await new UpdateService(data.DataManager, data.Settings, null).UpdateAsync((status, message, progress) => statuses.Add(status));
+                    await answered;
+                    Assert.Equal(UpdateStatus.Failed, statuses.Last());
+                    Assert.Equal(2, data.Persistence.GetScalar<int>("SELECT COUNT(*) FROM FAR_SECTION"));
+                }
+                finally
+                {
+                    WebRequest.DefaultWebProxy = previousProxy;
+                    host.Stop();
+                }
+            }
+        }
+
         [Fact]
         public void AutomaticUpdateCheckIsDueOncePerPeriod()
         {

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using FastFAR.Core.Persistence;
 using FastFAR.Core.Utility;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -84,22 +85,37 @@ namespace FastFAR.Tests
             }
         }
 
+        /// <summary>
+        /// The library with a folder inside the handbooks holding one more handbook, and an image of
+        /// the handbooks folder's own, stored after its first child's.
+        /// </summary>
+        private static void AddNestedLibraryRows(DSPersistence persistence)
+        {
+            CoreData.AddLibraryRows(persistence);
+            persistence.ExecuteNonQuery("INSERT INTO DOCUMENTS VALUES (103,1,0,1,NULL),(104,1,1,1,NULL)");
+            persistence.ExecuteNonQuery("INSERT INTO DOCUMENTTREE VALUES (103,100),(104,103)");
+            persistence.ExecuteNonQuery("INSERT INTO DOCUMENTDATA VALUES (103,1,'Helicopters'),(104,1,'Helicopter Flying Handbook'),(104,6,'http://www.faa.example/hfh.pdf')");
+            persistence.ExecuteNonQuery("INSERT INTO DOCUMENTIMAGES VALUES (100, ?)", new byte[] { 0xFF, 0xD8, 0xFE });
+        }
+
         [Fact]
         public void DocumentLibrary_ListsThumbnailsLogosViewSwitchAndALocalDocument()
         {
-            using (var app = new AppSession(CoreData.AddLibraryRows))
+            using (var app = new AppSession(AddNestedLibraryRows))
             {
                 app.Send(Open("AVTOP"));
                 var root = app.NextPage("contentView_UpdateDocuments");
                 Assert.Equal(new[] { 100 }, JArray.Parse((string)root["documents"]).Select(d => (int)d["id"]).ToArray());
                 Assert.True((bool)root["showGridListSwitch"]);
-                Assert.StartsWith("dswebapp://", (string)JObject.Parse((string)root["thumbnailsCollection"])["101"]);
+                var thumbnails = JObject.Parse((string)root["thumbnailsCollection"]);
+                Assert.StartsWith("dswebapp://", (string)thumbnails["101"]);
+                Assert.EndsWith("100.jpg", (string)thumbnails["100"]);
                 Assert.EndsWith("faa.png", (string)JObject.Parse((string)root["logosCollection"])["1"]);
 
                 app.Send(Open("AVTOP/100"));
                 var folder = app.NextPage("contentView_UpdateDocuments");
                 var handbooks = JArray.Parse((string)folder["documents"]);
-                Assert.Equal(new[] { "Pilot Handbook of Knowledge", "Flying Handbook" }, handbooks.Select(d => (string)d["name"]).ToArray());
+                Assert.Equal(new[] { "Pilot Handbook of Knowledge", "Flying Handbook", "Helicopters" }, handbooks.Select(d => (string)d["name"]).ToArray());
                 Assert.Equal("2 KB", (string)handbooks[0]["size"]);
                 Assert.EndsWith("101.jpg", (string)folder["thumbnailImage"]);
 
@@ -113,11 +129,12 @@ namespace FastFAR.Tests
                 app.Send("ContentView_ViewVariantChanged [1]");
                 Assert.Equal(1, (int)app.NextPage("contentView_UpdateDocuments")["documentViewVariant"]);
 
-                var local = Path.Combine(app.DataFolder, "doc", "101", "Pilot Handbook of Knowledge.pdf");
+                // A document two folders down counts toward the top folder's state.
+                var local = Path.Combine(app.DataFolder, "doc", "104", "Helicopter Flying Handbook.pdf");
                 Directory.CreateDirectory(Path.GetDirectoryName(local));
                 File.WriteAllText(local, "%PDF-1.4");
-                app.Send(Open("AVTOP/100/101"));
-                Assert.EndsWith("/doc/101/Pilot Handbook of Knowledge.pdf", (string)app.NextPage("contentView_ShowPdf")["documentName"]);
+                app.Send(Open("AVTOP/100/103/104"));
+                Assert.EndsWith("/doc/104/Helicopter Flying Handbook.pdf", (string)app.NextPage("contentView_ShowPdf")["documentName"]);
                 app.Send(Open("AVTOP"));
                 var partly = JArray.Parse((string)app.NextPage("contentView_UpdateDocuments")["documents"]).Single();
                 Assert.Equal((int)DocumentDownloadStatus.PartiallyDownloaded, (int)partly["documentDownloadStatus"]);

@@ -221,11 +221,23 @@ namespace FastFAR.Core.Persistence
             return Context.Default.TableExists(tableName);
         }
 
+        private static readonly object uniqueIdLock = new object();
+        private static long lastUniqueId;
+
+        /// <summary>
+        /// A fixed-width 24-hour time stamp to the millisecond, plus a small random offset; an id
+        /// that would not follow the last one given is moved just after it.
+        /// </summary>
         public long GetUniqueId()
         {
             var uniqueId = long.MinValue;
-            long.TryParse(DateTime.Now.ToString("MMddhhmmssFFF"), out uniqueId);
-            return uniqueId + new Random().Next(99);
+            long.TryParse(DateTime.Now.ToString("MMddHHmmssfff"), out uniqueId);
+            uniqueId += new Random().Next(99);
+            lock (uniqueIdLock)
+            {
+                lastUniqueId = Math.Max(uniqueId, lastUniqueId + 1);
+                return lastUniqueId;
+            }
         }
     }
 }

@@ -18,18 +18,14 @@ namespace FastFAR.Core.Repositories
 
         public bool IsSectionBookmarked(string description)
         {
-            // LIKE with no wildcard escaping treats % and _ in the description as patterns, and in
-            // SQLite it ignores ASCII case.
-            return persistence.Context["USER"].GetScalar<int>("SELECT COUNT(ID) FROM BOOKMARK WHERE DESCRIPTION LIKE ?", description) > 0;
+            return persistence.Context["USER"].GetScalar<int>("SELECT COUNT(ID) FROM BOOKMARK WHERE DESCRIPTION = ?", description) > 0;
         }
 
         public bool ToogleBookmark(string title, string description)
         {
             var bookmarked = IsSectionBookmarked(description);
-            // The same LIKE match deletes every bookmark the pattern matches, not only an exact
-            // one.
             if (bookmarked)
-                persistence.Context["USER"].ExecuteNonQuery("DELETE FROM BOOKMARK WHERE DESCRIPTION LIKE ?", description);
+                persistence.Context["USER"].ExecuteNonQuery("DELETE FROM BOOKMARK WHERE DESCRIPTION = ?", description);
             else
                 persistence.Context["USER"].ExecuteNonQuery("INSERT INTO BOOKMARK (TITLE, DESCRIPTION, SESSIONID) VALUES(?,?,0)", title, description);
 

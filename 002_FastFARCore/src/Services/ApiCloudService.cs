@@ -62,10 +62,11 @@ namespace FastFAR.Core.Services
                     form.Add(fileContent);
 
                     // Post the request
-                    HttpResponseMessage response = await client.PostAsync(this.UrlFromAction(action), form);
-
-                    // Handle the request result
-                    return responseHandler.Invoke(response);
+                    using (HttpResponseMessage response = await client.PostAsync(this.UrlFromAction(action), form))
+                    {
+                        // Handle the request result
+                        return responseHandler.Invoke(response);
+                    }
                 }
             }
             catch (Exception ex)
@@ -88,10 +89,11 @@ namespace FastFAR.Core.Services
                     this.InitializeClient(client);
 
                     // Send the request
-                    HttpResponseMessage response = await client.GetAsync(this.UrlFromAction(action, parameters));
-
-                    // Handle the request result
-                    return responseHandler.Invoke(response);
+                    using (HttpResponseMessage response = await client.GetAsync(this.UrlFromAction(action, parameters)))
+                    {
+                        // Handle the request result
+                        return responseHandler.Invoke(response);
+                    }
                 }
             }
             catch (Exception ex)

@@ -164,7 +164,7 @@ namespace FastFAR.Core.Services
                 sql += "WHERE (BODY LIKE (?) OR SECTION = ?) ";
                 sql += "AND FAR_SECTION.DOWNLOADED=1 ORDER BY FAR_SECTION.PID";
 
-                var records = persistence.RunQuery(sql, new object[] { likeTerm, likeTerm });
+                var records = persistence.RunQuery(sql, new object[] { likeTerm, searchTerm });
 
                 var sb = new StringBuilder();
 
@@ -212,7 +212,7 @@ namespace FastFAR.Core.Services
                     sb.AppendLine("<BR/><BR/>");
                 }
                 sb.Insert(0, string.Format("<div class='search-count-title'>FAR<a class='search-link' search-id='far'>{0} results</a></div><div class='search-count-title'>AD<a class='search-link' search-id='ag'>{1} results</a></div>", Count1, Count2));
-                sb.Insert(0, "<div class='search-result-title'>Search results <span style='font-size:24px'>for</span><span style='font-size:24px; background-color:#f8e81c; padding:1px 4px; margin-left:6px;'>" + searchTerm + "</div>");
+                sb.Insert(0, "<div class='search-result-title'>Search results <span style='font-size:24px'>for</span><span style='font-size:24px; background-color:#f8e81c; padding:1px 4px; margin-left:6px;'>" + System.Net.WebUtility.HtmlEncode(searchTerm) + "</div>");
 
                 return sb.ToString();
             });
@@ -604,7 +604,7 @@ namespace FastFAR.Core.Services
                     .AppendLine("WHERE PropertyID = 1")
                     .AppendLine("GROUP BY q.DocumentID").ToString();
 
-                var docCodeList = persistence.RunQuery(sql, new object[] { "%" + docCodeSearchTerm + "%" });
+                var docCodeList = string.IsNullOrEmpty(docCodeSearchTerm) ? null : persistence.RunQuery(sql, new object[] { "%" + docCodeSearchTerm + "%" });
                 if (docCodeList != null && docCodeList.Count > 0)
                 {
                     list.InsertRange(0, docCodeList);
@@ -632,7 +632,7 @@ namespace FastFAR.Core.Services
                 .AppendLine("JOIN DOCUMENTDATA ON DOCUMENTFULLTEXT.DOCUMENTID = DOCUMENTDATA.DOCUMENTID")
                 .AppendLine("WHERE DOCUMENTDATA.PROPERTYID=2 AND DOCUMENTDATA.PROPERTYVALUE LIKE ?")
                 .AppendLine("GROUP BY DocumentFullText.DOCUMENTID").ToString();
-            var docCodeList = persistence.RunQuery(sql, new object[] { "%" + docCodeSearchTerm + "%" });
+            var docCodeList = string.IsNullOrEmpty(docCodeSearchTerm) ? null : persistence.RunQuery(sql, new object[] { "%" + docCodeSearchTerm + "%" });
             if (docCodeList != null && docCodeList.Count > 0)
             {
                 list.AddRange(docCodeList);
@@ -760,7 +760,7 @@ namespace FastFAR.Core.Services
                 }
                 else if (lastPartText == singleNode)
                 {
-                    sb.AppendLine("<div style='font-family:Nunito-regular;font-size: 14px;color:85bdfe;'>" + GetTitleByDescription(fromRoot) + "</div>");
+                    sb.AppendLine("<div style='font-family:Nunito-regular;font-size: 14px;color:#85bdfe;'>" + GetTitleByDescription(fromRoot) + "</div>");
                 }
                 else
                 {

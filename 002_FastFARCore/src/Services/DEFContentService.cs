@@ -113,7 +113,7 @@ namespace FastFAR.Core.Services
               .Append("(tblDefSources INNER JOIN tblDefinitions ON tblDefSources.ID=tblDefinitions.SourceID)")
               .Append("INNER JOIN (tblTerms INNER JOIN tblTermsDefinitions ON tblTerms.ID=tblTermsDefinitions.TermID)")
               .Append("ON tblDefinitions.ID=tblTermsDefinitions.DefinitionID)")
-              .Append("AS q ORDER BY upper(Term), CASE WHEN upper(substr(Term,1,1)) BETWEEN 'A' AND 'Z' THEN upper(substr(Term,1,1)) ELSE 'ZZZ' END, upper(Term)")
+              .Append("AS q ORDER BY CASE WHEN upper(substr(Term,1,1)) BETWEEN 'A' AND 'Z' THEN upper(substr(Term,1,1)) ELSE '' END, upper(Term)")
               .ToString();
 
             DSGenericRecordList records2 = this.persistence.RunQuery(sql);
@@ -151,10 +151,13 @@ namespace FastFAR.Core.Services
                 }
             }
 
-            // Move the first node to the end
-            var nodeOther = allSourceNode.Nodes.First();
-            allSourceNode.Nodes.RemoveAt(0);
-            allSourceNode.Nodes.Add(nodeOther);
+            // Move the "Other" node, which the query sorts first, to the end
+            var nodeOther = allSourceNode.Nodes.FirstOrDefault();
+            if (nodeOther?.Text == "Other")
+            {
+                allSourceNode.Nodes.RemoveAt(0);
+                allSourceNode.Nodes.Add(nodeOther);
+            }
 
             lsNodes.Insert(0, allSourceNode);
 

@@ -157,10 +157,9 @@ namespace FastFAR.Core.Services
                         thumbnailsCollection.Add(parentDocumentId, imagePath);
                     }
 
-                    // Add throws if a DocumentID is already a key, either because it showed up
-                    // earlier as a parent, or because it appears under more than one parent in
-                    // DOCUMENTTREE.
-                    thumbnailsCollection.Add(Convert.ToInt32(record["DocumentID"]), imagePath);
+                    // A document's own image replaces one it took earlier as a parent; a document
+                    // under more than one parent keeps the same image.
+                    thumbnailsCollection[Convert.ToInt32(record["DocumentID"])] = imagePath;
                 }
 
                 return thumbnailsCollection;

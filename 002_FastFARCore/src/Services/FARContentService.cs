@@ -246,9 +246,8 @@ namespace FastFAR.Core.Services
                 body = Regex.Replace(body, @"<p>\((i|ii|iii|iv|v|vi|vii)\)", m => string.Format("<p style='margin-left:{0}px;'>({1})", indent * 4, m.Groups[1].Value), RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant);
             }
 
-            // The greedy ".*" stretches from the first "[" to the last "]" on the same line, so
-            // one grey box can cover several bracketed spans.
-            body = Regex.Replace(body, @"\[.*\]", m => "<div style='background-color: #EBEBEB;padding:5px;font-size:12px;margin:5px 0;'>" + m.Groups[0].Value + "</div>", RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant);
+            // Each bracketed span, up to its first "]", gets a grey box of its own.
+            body = Regex.Replace(body, @"\[.*?\]", m => "<div style='background-color: #EBEBEB;padding:5px;font-size:12px;margin:5px 0;'>" + m.Groups[0].Value + "</div>", RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant);
             return body;
         }
 

@@ -115,8 +115,8 @@ namespace FastFAR.Core.Services.Content
             {
                 if (forderDictionary == null)
                 {
-                    // The recursive query starts from every file row and then adds the rows below
-                    // them, so each file is paired with its direct parent, which becomes FOLDERID.
+                    // The recursive query starts from every file row and then walks up the tree,
+                    // so each file is paired with every folder above it, which becomes FOLDERID.
                     string folderQuery = new StringBuilder()
                .AppendLine("WITH cteR AS")
                .AppendLine("(")
@@ -124,8 +124,8 @@ namespace FastFAR.Core.Services.Content
                .AppendLine("FROM DocumentTree")
                .AppendLine("WHERE DocumentID IN(SELECT ID FROM DOCUMENTS WHERE DOCUMENTS.ISFILE=1)")
                .AppendLine("UNION ALL")
-               .AppendLine("SELECT DocumentTree.DocumentID, DocumentTree.ParentID")
-               .AppendLine("FROM cteR JOIN DocumentTree ON cteR.DocumentID = DocumentTree.ParentID")
+               .AppendLine("SELECT cteR.DocumentID, DocumentTree.ParentID")
+               .AppendLine("FROM cteR JOIN DocumentTree ON cteR.ParentID = DocumentTree.DocumentID")
                .AppendLine(")")
                .AppendLine("SELECT DISTINCT cter.DocumentID, cter.PARENTID AS FOLDERID")
                .AppendLine("FROM Documents JOIN cteR ON Documents.ID = cteR.DocumentID WHERE Documents.ISFILE=1")

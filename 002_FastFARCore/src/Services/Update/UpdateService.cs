@@ -81,7 +81,12 @@ namespace FastFAR.Core.Services.Update
 
                     // decompress database file
                     progressAction?.Invoke(UpdateStatus.Working, $"Replacing database...", -1);
-                    Compression.UnzipFile(dataManager.UpdateZipName, dataManager.UpdateDbName);
+                    var unzipResult = Compression.UnzipFile(dataManager.UpdateZipName, dataManager.UpdateDbName);
+                    if (unzipResult.IsFailure)
+                    {
+                        progressAction?.Invoke(UpdateStatus.Failed, unzipResult.Error, -1);
+                        return;
+                    }
                 }
                 catch (Exception e)
                 {

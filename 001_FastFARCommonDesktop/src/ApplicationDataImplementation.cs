@@ -104,13 +104,13 @@ namespace FastFAR.Common.Desktop
         }
 
         /// <summary>
-        /// Only the data and temporary paths are cleared here; documentRootFolder keeps its cached
-        /// value.
+        /// Clears the cached data, temporary and document paths.
         /// </summary>
         public override void ResetMemoization()
         {
             this.dataRootFolder = null;
             this.temporaryRootFolder = null;
+            this.documentRootFolder = null;
         }
     }
 }

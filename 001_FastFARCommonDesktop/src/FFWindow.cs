@@ -116,22 +116,25 @@ namespace FastFAR.Common.Desktop
         {
             try
             {
-                // Waits at most 10 seconds; if the checker is still running, reading ExitCode
-                // throws and the catch reports no update.
-                var p = new Process { StartInfo = new ProcessStartInfo(WyUpdatePath, "-quickcheck -justcheck -noerr") };
-                p.Start();
-                p.WaitForExit(10000);
-                int i = p.ExitCode;
-                p.Close();
-
-                // Only exit code 2 counts as an available update; every other code, or any
-                // exception, gives false.
-                if (i == 2)
+                // Waits at most 10 seconds; a checker still running then is stopped, and reading
+                // ExitCode throws or gives its killed code, so no update is reported.
+                using (var p = new Process { StartInfo = new ProcessStartInfo(WyUpdatePath, "-quickcheck -justcheck -noerr") })
                 {
-                    return true;
-                }
+                    p.Start();
+                    if (!p.WaitForExit(10000))
+                        p.Kill();
+                    int i = p.ExitCode;
+                    p.Close();
 
-                return false;
+                    // Only exit code 2 counts as an available update; every other code, or any
+                    // exception, gives false.
+                    if (i == 2)
+                    {
+                        return true;
+                    }
+
+                    return false;
+                }
             }
             catch
             {

@@ -175,6 +175,12 @@ namespace FastFAR.Tests
                     Directory.CreateDirectory(export);
                     await TinyIoCContainer.Current.Resolve<DocumentService>().ExportDocumentsAsync(new HashSet<int> { 100 }, export, (total, current) => { });
                     Assert.Equal(new[] { "Pilot Handbook of Knowledge.pdf" }, Directory.GetFiles(export).Select(Path.GetFileName).ToArray());
+
+                    // Saving a handbook the server lacks elsewhere reports the failure.
+                    app.Send("ContentView_SavePdfForExternalView [102]");
+                    app.Next("dialog ");
+                    app.Send("Save");
+                    Assert.Contains("404", (string)app.NextObject("message")["message"]);
                 }
             }
         }

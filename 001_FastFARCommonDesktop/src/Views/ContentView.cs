@@ -402,9 +402,8 @@ namespace FastFAR.Common.Desktop.Views
 
         public void ContentView_Print()
         {
-            // An empty string passes this check, so printing from a document list prints a blank
-            // page.
-            if (this.currentContent == null)
+            // A document list or modal root leaves the content empty, and there is nothing to print.
+            if (string.IsNullOrEmpty(this.currentContent))
             {
                 return;
             }
@@ -633,10 +632,21 @@ namespace FastFAR.Common.Desktop.Views
             using (var webClient = new WebClient())
             {
                 // Handlers are attached before DownloadFileAsync starts. The completed handler
-                // also runs on failure or cancel and still reports success.
+                // also runs on failure: it then removes the partial file and shows the error.
                 webClient.DownloadFileCompleted += (sender, e) =>
                 {
                     this.HideProgressDialog();
+                    if (e.Error != null)
+                    {
+                        if (File.Exists(saveFileDialog.FileName))
+                        {
+                            File.Delete(saveFileDialog.FileName);
+                        }
+
+                        this.ShowMessage(string.Empty, e.Error.Message, "Close");
+                        return;
+                    }
+
                     this.ShowMessage(string.Empty, Constants.DocumentSuccessfullyDownloaded, "Close");
                     FFWindow.Instance.OpenSystemFeature(SystemFeature.Url, saveFileDialog.FileName);
                 };

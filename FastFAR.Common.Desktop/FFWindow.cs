@@ -123,12 +123,12 @@ namespace FastFAR.Common.Desktop
                     p.Start();
                     if (!p.WaitForExit(10000))
                         p.Kill();
-                    int i = p.ExitCode;
+                    int exitCode = p.ExitCode;
                     p.Close();
 
                     // Only exit code 2 counts as an available update; every other code, or any
                     // exception, gives false.
-                    if (i == 2)
+                    if (exitCode == 2)
                     {
                         return true;
                     }

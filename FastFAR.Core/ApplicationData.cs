@@ -35,7 +35,7 @@ namespace FastFAR.Core
         /// <summary>
         /// Returns null unless overridden, so callers going through DataManager must handle null.
         /// </summary>
-        public virtual byte[] BytesFromResource(String u)
+        public virtual byte[] BytesFromResource(String name)
         {
             return null;
         }

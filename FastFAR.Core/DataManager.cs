@@ -12,12 +12,12 @@ namespace FastFAR.Core
     /// </summary>
     public class DataManager
     {
-        private ApplicationData applicatioData;
+        private ApplicationData applicationData;
         private IDSPersistence persistence;
 
-        public DataManager(ApplicationData applicatioData, IDSPersistence persistence)
+        public DataManager(ApplicationData applicationData, IDSPersistence persistence)
         {
-            this.applicatioData = applicatioData;
+            this.applicationData = applicationData;
             this.persistence = persistence;
         }
 
@@ -33,7 +33,7 @@ namespace FastFAR.Core
         {
             get
             {
-                return applicatioData.GetFullPathInDataFolder(Constants.MainDbName);
+                return applicationData.GetFullPathInDataFolder(Constants.MainDbName);
             }
         }
 
@@ -78,10 +78,10 @@ namespace FastFAR.Core
             // data survives.
             if (!ExistsMainDb || !IsMainDbRecent)
             {
-                DSFile.Copy(applicatioData.GetFullPathInAssetsFolder("main.db"), MainDbName, overwrite: true);
+                DSFile.Copy(applicationData.GetFullPathInAssetsFolder("main.db"), MainDbName, overwrite: true);
             }
             // Applied on every connect, not only after a copy.
-            applicatioData.SpecialTreatmentForFileCreatedInDataFolder(MainDbName);
+            applicationData.SpecialTreatmentForFileCreatedInDataFolder(MainDbName);
 
             persistence.SetDB(MainDbName, Constants.DbDefaultContext);
         }
@@ -109,7 +109,7 @@ namespace FastFAR.Core
 
         public int GetPackageDbVersion()
         {
-            string file = applicatioData.GetFullPathInAssetsFolder("main.db");
+            string file = applicationData.GetFullPathInAssetsFolder("main.db");
 
             // The bundled file gets its own "MAIN_PACKAGE" context, so reading it never re-points
             // the default context at the asset copy.
@@ -157,7 +157,7 @@ namespace FastFAR.Core
         {
             get
             {
-                return applicatioData.GetFullPathInDataFolder(Constants.UserDbName);
+                return applicationData.GetFullPathInDataFolder(Constants.UserDbName);
             }
         }
 
@@ -174,9 +174,9 @@ namespace FastFAR.Core
             if (!ExistsUserDb)
             {
                 // overwrite false: an existing user database is never replaced.
-                DSFile.Copy(applicatioData.GetFullPathInAssetsFolder("user.db"), UserDbName, false);
+                DSFile.Copy(applicationData.GetFullPathInAssetsFolder("user.db"), UserDbName, false);
             }
-            applicatioData.SpecialTreatmentForFileCreatedInDataFolder(UserDbName);
+            applicationData.SpecialTreatmentForFileCreatedInDataFolder(UserDbName);
             persistence.SetDB(UserDbName, Constants.DbUserContext);
         }
 
@@ -191,7 +191,7 @@ namespace FastFAR.Core
         {
             get
             {
-                return applicatioData.GetFullPathInTemporaryFolder(Constants.UpdateDbName);
+                return applicationData.GetFullPathInTemporaryFolder(Constants.UpdateDbName);
             }
         }
 
@@ -199,7 +199,7 @@ namespace FastFAR.Core
         {
             get
             {
-                return applicatioData.GetFullPathInTemporaryFolder(Constants.UpdateZipName);
+                return applicationData.GetFullPathInTemporaryFolder(Constants.UpdateZipName);
             }
         }
 
@@ -207,12 +207,12 @@ namespace FastFAR.Core
 
         public byte[] BytesFromResource(String name)
         {
-            return applicatioData.BytesFromResource(name);
+            return applicationData.BytesFromResource(name);
         }
 
         public string StringFromResource(String name)
         {
-            return applicatioData.StringFromResource(name);
+            return applicationData.StringFromResource(name);
         }
     }
 }

@@ -47,19 +47,19 @@ namespace FastFAR.Common.Desktop.Helpers
             TinyIoC.TinyIoCContainer.Current.Register<BookmarkRepository>(bookmarkRepository);
 
             //Documents + XML
-            var contentService = new ALContentService(dsPersistence, applicationData);
-            TinyIoC.TinyIoCContainer.Current.Register<ALContentService>(contentService);
-            var documentService = new DocumentService(applicationData, dsPersistence, contentService);
+            var alContentService = new ALContentService(dsPersistence, applicationData);
+            TinyIoC.TinyIoCContainer.Current.Register<ALContentService>(alContentService);
+            var documentService = new DocumentService(applicationData, dsPersistence, alContentService);
             TinyIoC.TinyIoCContainer.Current.Register<DocumentService>(documentService);
 
             //DataManager section
-            var dm = new DataManager(applicationData, dsPersistence);
-            // Connect runs before ContentService, SyncCloudService and UpdateService receive dm.
-            dm.Connect();
+            var dataManager = new DataManager(applicationData, dsPersistence);
+            // Connect runs before ContentService, SyncCloudService and UpdateService receive dataManager.
+            dataManager.Connect();
 
             //Core Services
-            var cs = new ContentService(dsPersistence, applicationData, dm, userSettingRepository, bookmarkRepository, documentService);
-            TinyIoC.TinyIoCContainer.Current.Register<ContentService>(cs);            
+            var contentService = new ContentService(dsPersistence, applicationData, dataManager, userSettingRepository, bookmarkRepository, documentService);
+            TinyIoC.TinyIoCContainer.Current.Register<ContentService>(contentService);            
             
             // cloudService is shared by the account and sync services and is not registered
             // itself.
@@ -67,11 +67,11 @@ namespace FastFAR.Common.Desktop.Helpers
             var accountService = new AccountService(cloudService);
             TinyIoC.TinyIoCContainer.Current.Register<AccountService>(accountService);
 
-            var uservalidator = new Core.Persistence.Validation.UserDbValidator(dsPersistence);
-            var syncService = new SyncCloudService(dm, applicationData, cloudService, uservalidator);
+            var userDbValidator = new Core.Persistence.Validation.UserDbValidator(dsPersistence);
+            var syncService = new SyncCloudService(dataManager, applicationData, cloudService, userDbValidator);
             TinyIoC.TinyIoCContainer.Current.Register<SyncCloudService>(syncService);
 
-            var updateService = new UpdateService(dm, userSettingRepository, cs);
+            var updateService = new UpdateService(dataManager, userSettingRepository, contentService);
             TinyIoC.TinyIoCContainer.Current.Register<UpdateService>(updateService);
 
             //Unlock Service

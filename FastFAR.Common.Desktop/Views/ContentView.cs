@@ -289,8 +289,8 @@ namespace FastFAR.Common.Desktop.Views
             // Back means moving up one path level, not replaying history. For example "AVTOP/X/Y"
             // becomes "AVTOP/X". An empty result becomes the home root.
             var previousPath = CommonLibrary.Extensions.EnumerableExtensions.DropLast(this.currentContentPath);
-            var s = previousPath.Count() == 0 ? "GOHOME" : string.Join("/", previousPath);
-            this.ContentView_OnNodeSelected(s);
+            var backPath = previousPath.Count() == 0 ? "GOHOME" : string.Join("/", previousPath);
+            this.ContentView_OnNodeSelected(backPath);
         }
 
         /// <summary>
@@ -372,7 +372,7 @@ namespace FastFAR.Common.Desktop.Views
             // storage and added back in the reply so the page can find its element.
             var section = description.Replace(Constants.BookmarkPrefix, string.Empty);
             var title = this.contentService.GetTitleByDescription(section);
-            var bookmarked = this.bookmarkRepository.ToogleBookmark(title, section);
+            var bookmarked = this.bookmarkRepository.ToggleBookmark(title, section);
             DSCallConfig.SetMethod("contentView_ToogleBookmark")
                 .AddParam("bookmarked", bookmarked)
                 .AddParam("description", Constants.BookmarkPrefix + section)

@@ -15,7 +15,7 @@ namespace FastFAR.Common.Desktop.Views
     public class UpdatesView : DSView
     {
         private UpdateService updateService;
-        private CancellationTokenSource cancelationToken;
+        private CancellationTokenSource cancellationTokenSource;
         
         public UpdatesView(IDSWindowController wc)
             : base(wc)
@@ -67,10 +67,10 @@ namespace FastFAR.Common.Desktop.Views
                 case 0: //yes
                     // A new source per update run; UpdatesView_CancelUpdate cancels whichever run
                     // was started last.
-                    cancelationToken = new CancellationTokenSource();
+                    cancellationTokenSource = new CancellationTokenSource();
                     // The view stays open while updating; SetStatus shows the final dialog, whose
                     // OK closes it.
-                    await updateService.UpdateAsync(SetStatus, cancelationToken.Token);
+                    await updateService.UpdateAsync(SetStatus, cancellationTokenSource.Token);
                     break;
 
                 case 1: //no
@@ -112,9 +112,9 @@ namespace FastFAR.Common.Desktop.Views
 
         public void UpdatesView_CancelUpdate()
         {
-            // cancelationToken is only set once the user chooses "Yes", so cancelling before that
-            // throws NullReferenceException.
-            cancelationToken.Cancel(true);
+            // cancellationTokenSource is only set once the user chooses "Yes", so cancelling before
+            // that throws NullReferenceException.
+            cancellationTokenSource.Cancel(true);
             base.Close();
         }
 

@@ -21,7 +21,7 @@ namespace FastFAR.Core.Repositories
             return persistence.Context["USER"].GetScalar<int>("SELECT COUNT(ID) FROM BOOKMARK WHERE DESCRIPTION = ?", description) > 0;
         }
 
-        public bool ToogleBookmark(string title, string description)
+        public bool ToggleBookmark(string title, string description)
         {
             var bookmarked = IsSectionBookmarked(description);
             if (bookmarked)

@@ -310,12 +310,12 @@ namespace FastFAR.Core.Repositories
             name = name.Trim().ToUpperInvariant();
             if (name != string.Empty)
             {
-                var mechanism = persistence.Context[dbContext];
-                var recordResult = mechanism.RunQuery("SELECT VALUE FROM SETTING WHERE NAME LIKE ?", name);
+                var database = persistence.Context[dbContext];
+                var recordResult = database.RunQuery("SELECT VALUE FROM SETTING WHERE NAME LIKE ?", name);
                 if (recordResult.Any())
-                    mechanism.ExecuteNonQuery("UPDATE SETTING SET VALUE=? WHERE NAME LIKE ?", value, name);
+                    database.ExecuteNonQuery("UPDATE SETTING SET VALUE=? WHERE NAME LIKE ?", value, name);
                 else
-                    mechanism.ExecuteNonQuery("INSERT INTO SETTING(NAME, VALUE) VALUES(?, ?)", name, value);
+                    database.ExecuteNonQuery("INSERT INTO SETTING(NAME, VALUE) VALUES(?, ?)", name, value);
             }
         }
 

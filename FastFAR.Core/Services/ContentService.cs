@@ -175,7 +175,7 @@ namespace FastFAR.Core.Services
                     sb.AppendLine("<div class='search-result-section' search-id='far'>Federal Aviation Regulations results</div>");
                 }
 
-                int Count1 = records.Count;
+                int farResultCount = records.Count;
 
                 foreach (DSGenericRecord record in records)
                 {
@@ -193,7 +193,7 @@ namespace FastFAR.Core.Services
                 sql += "ORDER BY lower(Term), lower(Source)";
 
                 records = persistence.RunQuery(sql, new object[] { likeTerm, likeTerm });
-                int Count2 = records.Count;
+                int dictionaryResultCount = records.Count;
 
                 if (records.Count != 0)
                 {
@@ -211,7 +211,7 @@ namespace FastFAR.Core.Services
                     sb.AppendLine(HighlightText(record["Definition"].ToString(), searchTerm) ?? "");
                     sb.AppendLine("<BR/><BR/>");
                 }
-                sb.Insert(0, string.Format("<div class='search-count-title'>FAR<a class='search-link' search-id='far'>{0} results</a></div><div class='search-count-title'>AD<a class='search-link' search-id='ag'>{1} results</a></div>", Count1, Count2));
+                sb.Insert(0, string.Format("<div class='search-count-title'>FAR<a class='search-link' search-id='far'>{0} results</a></div><div class='search-count-title'>AD<a class='search-link' search-id='ag'>{1} results</a></div>", farResultCount, dictionaryResultCount));
                 sb.Insert(0, "<div class='search-result-title'>Search results <span style='font-size:24px'>for</span><span style='font-size:24px; background-color:#f8e81c; padding:1px 4px; margin-left:6px;'>" + System.Net.WebUtility.HtmlEncode(searchTerm) + "</div>");
 
                 return sb.ToString();
@@ -662,11 +662,11 @@ namespace FastFAR.Core.Services
                 return text;
             }
 
-            var hightlightTemplate = userSettingsRepository.HighlightSearch ? "<span style='background-color:#f8e81c;padding:3px 1px;'>{0}</span>" : "<b>{0}</b>";
+            var highlightTemplate = userSettingsRepository.HighlightSearch ? "<span style='background-color:#f8e81c;padding:3px 1px;'>{0}</span>" : "<b>{0}</b>";
 
             return new List<string> { searchTerm }
               .Select(word => word.Trim())
-              .Aggregate(text, (current, pattern) => Regex.Replace(current, Regex.Escape(pattern), string.Format(hightlightTemplate, "$0"), RegexOptions.IgnoreCase));
+              .Aggregate(text, (current, pattern) => Regex.Replace(current, Regex.Escape(pattern), string.Format(highlightTemplate, "$0"), RegexOptions.IgnoreCase));
         }
 
         private ReferenceItem GetHome()
@@ -729,7 +729,7 @@ namespace FastFAR.Core.Services
             sb.Append("<div class='js-btn-back btn-breadrumb-arrow-back'></div>");
             sb.Append("<a href='GOHOME' class='content-reference-item breadcrump-home-icon home-icon'/>");
 
-            var homeIcon = GetHomeBreadcrumpIcon(contentPath);
+            var homeIcon = GetHomeBreadcrumbIcon(contentPath);
             if (!string.IsNullOrWhiteSpace(homeIcon))
             {
                 sb.AppendLine(homeIcon);
@@ -800,7 +800,7 @@ namespace FastFAR.Core.Services
            return sb.ToString();
         }
 
-        private string GetHomeBreadcrumpIcon(ContentPath contentPath)
+        private string GetHomeBreadcrumbIcon(ContentPath contentPath)
         {
             switch (contentPath.Root)
             {
@@ -925,7 +925,7 @@ namespace FastFAR.Core.Services
                 return new List<Bookmark>();
 
             var parts = description.Split(new char[] { '/' });
-            // drop lasst element:
+            // drop last element:
             parts = parts.TakeWhile((o, i) => i < parts.Count() - 1).ToArray();
             var crumbs = new List<Bookmark>();
 

@@ -104,7 +104,7 @@ namespace FastFAR.Core.Services
             allSourceNode.Text = "(All terms)";
             allSourceNode.Description = "DEFTOP/0";
 
-            ReferenceItem letter2Node = null;
+            ReferenceItem allTermsLetterNode = null;
             currentLetter = string.Empty;
 
             sql =
@@ -116,11 +116,11 @@ namespace FastFAR.Core.Services
               .Append("AS q ORDER BY CASE WHEN upper(substr(Term,1,1)) BETWEEN 'A' AND 'Z' THEN upper(substr(Term,1,1)) ELSE '' END, upper(Term)")
               .ToString();
 
-            DSGenericRecordList records2 = this.persistence.RunQuery(sql);
+            DSGenericRecordList allTermsRecords = this.persistence.RunQuery(sql);
 
-            HashSet<string> hash_set = new HashSet<string>();
+            HashSet<string> addedTerms = new HashSet<string>();
 
-            foreach (DSGenericRecord rec in records2)
+            foreach (DSGenericRecord rec in allTermsRecords)
             {
                 int id = Convert.ToInt32(rec["ID"]);
                 string term = rec["Term"].ToString();
@@ -133,21 +133,21 @@ namespace FastFAR.Core.Services
 
                 if (letter != currentLetter)
                 {
-                    letter2Node = new ReferenceItem();
-                    letter2Node.Text = letter;
-                    letter2Node.Description = allSourceNode.Description + "/" + letter;
-                    allSourceNode.Nodes.Add(letter2Node);
+                    allTermsLetterNode = new ReferenceItem();
+                    allTermsLetterNode.Text = letter;
+                    allTermsLetterNode.Description = allSourceNode.Description + "/" + letter;
+                    allSourceNode.Nodes.Add(allTermsLetterNode);
                     currentLetter = letter;
                 }
 
-                if (!hash_set.Contains(term.ToUpperInvariant()))
+                if (!addedTerms.Contains(term.ToUpperInvariant()))
                 {
-                    letter2Node.Nodes.Add(new ReferenceItem()
+                    allTermsLetterNode.Nodes.Add(new ReferenceItem()
                     {
                         Text = term,
-                        Description = $"{letter2Node.Description}/{id}"
+                        Description = $"{allTermsLetterNode.Description}/{id}"
                     });
-                    hash_set.Add(term.ToUpperInvariant());
+                    addedTerms.Add(term.ToUpperInvariant());
                 }
             }
 

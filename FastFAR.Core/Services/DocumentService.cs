@@ -18,13 +18,13 @@ namespace FastFAR.Core.Services
     public class DocumentService
     {
         private readonly ApplicationData applicationData;
-        private readonly DSPersistence persistance;
+        private readonly DSPersistence persistence;
         private readonly ALContentService alContentService;
 
-        public DocumentService(ApplicationData applicationData, DSPersistence persistance, ALContentService alContentService)
+        public DocumentService(ApplicationData applicationData, DSPersistence persistence, ALContentService alContentService)
         {
             this.applicationData = applicationData;
-            this.persistance = persistance;
+            this.persistence = persistence;
             this.alContentService = alContentService;
         }
 
@@ -85,7 +85,7 @@ namespace FastFAR.Core.Services
                 return string.Empty;
             }
 
-            var record = persistance.RunQuery(string.Format("SELECT BINIMAGE FROM DOCUMENTIMAGES WHERE DOCUMENTID={0}", document.Id)).FirstOrDefault();
+            var record = persistence.RunQuery(string.Format("SELECT BINIMAGE FROM DOCUMENTIMAGES WHERE DOCUMENTID={0}", document.Id)).FirstOrDefault();
             if (record == null)
             {
                 return string.Empty;
@@ -119,7 +119,7 @@ namespace FastFAR.Core.Services
                     .AppendLine("JOIN DOCUMENTTREE ON DOCUMENTTREE.DOCUMENTID = DOCUMENTIMAGES.DOCUMENTID")
                     .ToString();
 
-                var resultRecords = persistance.RunQuery(selectStatement);
+                var resultRecords = persistence.RunQuery(selectStatement);
                 if (resultRecords == null)
                 {
                     return new Dictionary<int, string>();
@@ -174,7 +174,7 @@ namespace FastFAR.Core.Services
                     .AppendLine("SELECT ID, FILENAME, BINIMAGE FROM LOGOS")
                     .ToString();
 
-                var resultRecords = persistance.RunQuery(selectStatement);
+                var resultRecords = persistence.RunQuery(selectStatement);
                 if (resultRecords == null)
                 {
                     return new Dictionary<int, string>();

@@ -52,13 +52,13 @@ namespace FastFAR.Core.Services
             var farChapters = new List<ReferenceItem>();
             foreach (var chapterRecord in chapterRecords)
             {
-                var refererenceItem = new ReferenceItem
+                var referenceItem = new ReferenceItem
                 {
                     Text = string.Format("{0} {1}", chapterRecord["ChapterName"], chapterRecord["ChapterDescription"]),
                     Description = parent.Description + "/" + chapterRecord["PID"].ToString()
                 };
-                refererenceItem.Nodes = GetFARPartsForChapter(refererenceItem, partRecords, sectionRecords, Convert.ToInt32(chapterRecord["PID"]));
-                farChapters.Add(refererenceItem);
+                referenceItem.Nodes = GetFARPartsForChapter(referenceItem, partRecords, sectionRecords, Convert.ToInt32(chapterRecord["PID"]));
+                farChapters.Add(referenceItem);
             }
 
             return farChapters;
@@ -70,13 +70,13 @@ namespace FastFAR.Core.Services
             var parts = new List<ReferenceItem>();
             foreach (var record in records)
             {
-                var refererenceItem = new ReferenceItem
+                var referenceItem = new ReferenceItem
                 {
                     Text = string.Format("{0} {1}", record["Part"], record["Description"]),
                     Description = parent.Description + "/" + record["PID"].ToString()
                 };
-                refererenceItem.Nodes = GetFARSectionsForPart(refererenceItem, sectionRecords, Convert.ToInt32(record["PID"]));
-                parts.Add(refererenceItem);
+                referenceItem.Nodes = GetFARSectionsForPart(referenceItem, sectionRecords, Convert.ToInt32(record["PID"]));
+                parts.Add(referenceItem);
             }
 
             return parts;
@@ -172,12 +172,12 @@ namespace FastFAR.Core.Services
                 // The bookmark lookup uses the id before the prefix is added. The prefixed form is
                 // only used as the link target.
                 string bookmarked = bookmarkRepository.IsSectionBookmarked(id) ? @"btn-bookmark bookmarked" : "btn-bookmark";
-                string customYMargin = "title-header";
+                string headerClass = "title-header";
                 id = Constants.BookmarkPrefix + id;
 
                 // The element id and data-id are the section PID, which lets a section-level path
                 // in bookmark mode find its section within the part page.
-                contentBuilder.AppendLine($"<DIV class='{customYMargin}' id='{record["PID"]}' data-id='{record["PID"]}' header-description='{id}'>");
+                contentBuilder.AppendLine($"<DIV class='{headerClass}' id='{record["PID"]}' data-id='{record["PID"]}' header-description='{id}'>");
                 contentBuilder.AppendLine($"<TABLE><TR><TD><DIV class='title-header-text'>{record["Section"]}&nbsp;&nbsp;{record["Description"]}</DIV></TD><TD><A class='{bookmarked}' href=\"{id}\"></A></TD></TR></TABLE>");
                 contentBuilder.AppendLine(@"</DIV>");
                 contentBuilder.AppendLine(FormatBodyText(record["Body"].ToString()) + @"<P>");
@@ -199,9 +199,9 @@ namespace FastFAR.Core.Services
             var contentBuilder = new StringBuilder();
             var id = contentPath.PathString;
             string bookmarked = bookmarkRepository.IsSectionBookmarked(id) ? @"btn-bookmark bookmarked" : "btn-bookmark";
-            string customYMargin = "title-header";
+            string headerClass = "title-header";
             id = Constants.BookmarkPrefix + id;
-            contentBuilder.AppendLine("<DIV class='" + customYMargin + "' header-description='" + id + "'>");
+            contentBuilder.AppendLine("<DIV class='" + headerClass + "' header-description='" + id + "'>");
 
             contentBuilder.AppendLine($"<TABLE><TR><TD><DIV class='title-header-text'>{record["Section"]}&nbsp;&nbsp;{record["Description"]}</DIV></TD><TD><A class='{bookmarked}' href=\"{id}\"></A></TD></TR></TABLE>");
             contentBuilder.AppendLine(@"</DIV>");

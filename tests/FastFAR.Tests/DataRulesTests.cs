@@ -21,7 +21,7 @@ namespace FastFAR.Tests
         {
             using (var data = new CoreData())
             {
-                data.Bookmarks.ToogleBookmark("91.119", "FARTOP/1/91/9119");
+                data.Bookmarks.ToggleBookmark("91.119", "FARTOP/1/91/9119");
                 Assert.Equal(data.DataManager.GetPackageDbVersion(), data.DataManager.GetMainDbVersion());
 
                 new DataManager(data, data.Persistence).Connect();
@@ -66,18 +66,18 @@ namespace FastFAR.Tests
         }
 
         [Fact]
-        public void ToogleBookmarkAddsThenRemoves()
+        public void ToggleBookmarkAddsThenRemoves()
         {
             using (var data = new CoreData())
             {
-                Assert.True(data.Bookmarks.ToogleBookmark("91.119", "FARTOP/1/91/9119"));
+                Assert.True(data.Bookmarks.ToggleBookmark("91.119", "FARTOP/1/91/9119"));
                 Assert.True(data.Bookmarks.IsSectionBookmarked("FARTOP/1/91/9119"));
                 Assert.False(data.Bookmarks.IsSectionBookmarked("FARTOP/1/91/9103"));
                 var bookmark = data.Bookmarks.GetBookmarks().Single();
                 Assert.Equal("91.119", bookmark.Name);
                 Assert.Equal("FARTOP/1/91/9119", bookmark.Description);
 
-                Assert.False(data.Bookmarks.ToogleBookmark("91.119", "FARTOP/1/91/9119"));
+                Assert.False(data.Bookmarks.ToggleBookmark("91.119", "FARTOP/1/91/9119"));
                 Assert.Empty(data.Bookmarks.GetBookmarks());
             }
         }

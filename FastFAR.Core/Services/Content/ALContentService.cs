@@ -25,7 +25,7 @@ namespace FastFAR.Core.Services.Content
         private HashSet<int> parentIdSet;
         private Dictionary<int, string> doccodeDictionary;
         private HashSet<int> contentSet;
-        private Dictionary<int, HashSet<int>> forderDictionary;
+        private Dictionary<int, HashSet<int>> folderDictionary;
         private Dictionary<Int32, Int32> logoDictionary;
         private Dictionary<int, IEnumerable<int>> parentIdsDictionary;
 
@@ -113,7 +113,7 @@ namespace FastFAR.Core.Services.Content
         {
             get
             {
-                if (forderDictionary == null)
+                if (folderDictionary == null)
                 {
                     // The recursive query starts from every file row and then walks up the tree,
                     // so each file is paired with every folder above it, which becomes FOLDERID.
@@ -132,11 +132,11 @@ namespace FastFAR.Core.Services.Content
                .ToString();
 
                     var groups = persistence.RunQuery(folderQuery).GroupBy(r => Convert.ToInt32(r["FOLDERID"].ToString()));
-                    forderDictionary = groups.ToDictionary(x => x.Key, x => x.Select(y => Convert.ToInt32(y["DocumentID"])).ToHashSet());
+                    folderDictionary = groups.ToDictionary(x => x.Key, x => x.Select(y => Convert.ToInt32(y["DocumentID"])).ToHashSet());
                 }
 
 
-                return forderDictionary;
+                return folderDictionary;
             }
         }
 

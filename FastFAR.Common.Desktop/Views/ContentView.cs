@@ -209,11 +209,11 @@ namespace FastFAR.Common.Desktop.Views
             switch (this.currentContentPath.Root)
             {
                 case "FARTOP":
-                    // The fourth path segment (index 3) is the section anchor to scroll to after
-                    // the content is rendered.
+                    // The section segment of the path is the anchor to scroll to after the content
+                    // is rendered.
                     if (this.contentService.ShouldJumpToSection(this.currentContentPath))
                     {
-                        jumpId = this.currentContentPath[3];
+                        jumpId = this.currentContentPath[Constants.FARSectionIndex];
                     }
 
                     this.currentContent = this.contentService.GetContentForPath(this.currentContentPath);
@@ -694,17 +694,17 @@ namespace FastFAR.Common.Desktop.Views
         #endregion
 
         /// <summary>
-        /// Key codes 37 and 39 are the left and right arrows. The page performs the navigation so
+        /// The left and right arrow keys go back and forward. The page performs the navigation so
         /// its history state stays in step.
         /// </summary>
         public override void KeyDown(int keyCode)
         {
             switch (keyCode)
             {
-                case 37: // left key was clicked
+                case (int)Keys.Left:
                     this.PressBackButton();
                     break;
-                case 39: // right key was clicked
+                case (int)Keys.Right:
                     this.PressForwardButton();
                     break;
             }

@@ -125,8 +125,8 @@ namespace FastFAR.Core.Services
                 .Append($"default.aspx")
                 .Append("?action=" + this.GetActionString(action))
                 .Append("&email=" + Uri.EscapeDataString(this.userSettingsRepository.Email.ToHex()))
-                .Append("&groupid=1")
-                .Append("&appid=12");
+                .Append("&groupid=" + Constants.GroupId)
+                .Append("&appid=" + Constants.VersionId);
             if (!String.IsNullOrWhiteSpace(this.userSettingsRepository.Password))
             {
                 sb.Append("&password=" + Uri.EscapeDataString(this.userSettingsRepository.Password.ToHex()));

@@ -905,7 +905,7 @@ namespace FastFAR.Core.Services
 
         public bool ShouldJumpToSection(ContentPath contentPath)
         {
-            return contentPath.Count == 4 && userSettingsRepository.NavigateInBookmarkMode == true;
+            return (FARContentPath)contentPath.Count == FARContentPath.Section && userSettingsRepository.NavigateInBookmarkMode;
         }
 
         public IEnumerable<Bookmark> GetBookmarks()

@@ -201,7 +201,7 @@ namespace FastFAR.Core.Services
 
         private DSGenericRecordList GetDEFSourceRecords(ContentPath contentPath)
         {
-            string sourceIndex = contentPath[1];
+            string sourceIndex = contentPath[Constants.DEFSourceIndex];
             string sourceId = sourceIndex == "0" ? string.Empty : "WHERE SourceID=?";
             object[] args = sourceIndex == "0" ? new object[0] : new object[] { sourceIndex };
 
@@ -237,8 +237,8 @@ namespace FastFAR.Core.Services
         private string GetDEFLetterContent(ContentPath contentPath)
         {
             // Get terms by letter and source
-            string sourceIndex = contentPath[1];
-            string termIndex = contentPath[2];
+            string sourceIndex = contentPath[Constants.DEFSourceIndex];
+            string letterIndex = contentPath[Constants.DEFLetterIndex];
 
             var args = new List<object>();
             if (sourceIndex != "0")
@@ -248,10 +248,10 @@ namespace FastFAR.Core.Services
 
             string cond = String.Empty;
 
-            if (termIndex.Length == 1)
+            if (letterIndex.Length == 1)
             {
                 cond = "upper(substr(Term, 1,1))=?";
-                args.Add(termIndex);
+                args.Add(letterIndex);
             }
             else
             {
@@ -279,8 +279,8 @@ namespace FastFAR.Core.Services
         }
         private string GetDEFTermContent(ContentPath contentPath)
         {
-            string sourceIndex = contentPath[1];
-            string termIndex = contentPath[3];
+            string sourceIndex = contentPath[Constants.DEFSourceIndex];
+            string termIndex = contentPath[Constants.DEFTermIndex];
 
             var args = new List<object>();
             if (sourceIndex != "0")
@@ -333,7 +333,7 @@ namespace FastFAR.Core.Services
 
         private string GetDEFTermTitle(ContentPath contentPath)
         {
-            string termIndex = contentPath[3];
+            string termIndex = contentPath[Constants.DEFTermIndex];
 
             string sql = "SELECT TERM FROM tblTerms WHERE ID=?";
             var record = persistence.RunQuery(sql, termIndex).FirstOrDefault();
@@ -347,12 +347,12 @@ namespace FastFAR.Core.Services
 
         private string GetDEFLetterTitle(ContentPath contentPath)
         {
-            return contentPath[2];
+            return contentPath[Constants.DEFLetterIndex];
         }
 
         private string GetDEFSourceTitle(ContentPath contentPath)
         {
-            string sourceIndex = contentPath[1];
+            string sourceIndex = contentPath[Constants.DEFSourceIndex];
 
             if (sourceIndex == "0")
             {

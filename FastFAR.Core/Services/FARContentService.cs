@@ -140,7 +140,7 @@ namespace FastFAR.Core.Services
 
         private string GetFARChapterContent(ContentPath contentPath)
         {
-            var chapter = contentPath[1];
+            var chapter = contentPath[Constants.FARChapterIndex];
             var statement = "SELECT PID, PART, DESCRIPTION FROM FAR_PART WHERE CHAPTERID=? ORDER BY PID";
             var partRecords = persistence.RunQuery(statement, chapter);
             var contentBuilder = new StringBuilder();
@@ -156,7 +156,7 @@ namespace FastFAR.Core.Services
 
         private string GetFARPartContent(ContentPath contentPath)
         {
-            var part = contentPath[2];
+            var part = contentPath[Constants.FARPartIndex];
             var statement = "SELECT * FROM FAR_SECTION WHERE DOWNLOADED=1 AND PARTID=? ORDER BY PID";
             var sectionRecords = persistence.RunQuery(statement, part);
             var contentBuilder = new StringBuilder();
@@ -166,7 +166,7 @@ namespace FastFAR.Core.Services
                 // each id is built as chapter path plus the section's own PID. For a part-level
                 // path all segments are kept. Either way the id matches the id that
                 // GetFARSectionContent builds for the same section.
-                var itemCount = contentPath.Count() - 1 == 3 ? contentPath.Count() - 1 : contentPath.Count();
+                var itemCount = contentPath.Count() - 1 == Constants.FARSectionIndex ? contentPath.Count() - 1 : contentPath.Count();
                 var partsToSkip = contentPath.TakeWhile((o, i) => i < itemCount);
                 var id = string.Format("{0}/{1}", string.Join("/", partsToSkip), record["PID"]);
                 // The bookmark lookup uses the id before the prefix is added. The prefixed form is
@@ -188,7 +188,7 @@ namespace FastFAR.Core.Services
 
         private string GetFARSectionContent(ContentPath contentPath)
         {
-            var section = contentPath[3];
+            var section = contentPath[Constants.FARSectionIndex];
             var statement = "SELECT SECTION,DESCRIPTION,BODY FROM [FAR_SECTION] WHERE PID=?";
             var record = persistence.RunQuery(statement, section).FirstOrDefault(); 
             if (record == null)
@@ -273,7 +273,7 @@ namespace FastFAR.Core.Services
         /// </summary>
         private string GetFARSectionTitle(ContentPath contentPath)
         {
-            var section = contentPath[3];
+            var section = contentPath[Constants.FARSectionIndex];
             var statement = "SELECT SECTION FROM FAR_SECTION WHERE PID=?";
             var record = persistence.RunQuery(statement, section).FirstOrDefault();
             if (record == null)
@@ -286,7 +286,7 @@ namespace FastFAR.Core.Services
 
         private string GetFARPartTitle(ContentPath contentPath)
         {
-            var part = contentPath[2];
+            var part = contentPath[Constants.FARPartIndex];
             var statement = "SELECT PID, PART, DESCRIPTION FROM FAR_PART WHERE PID=?";
             var record = persistence.RunQuery(statement, part).FirstOrDefault();
             if (record == null)
@@ -299,7 +299,7 @@ namespace FastFAR.Core.Services
 
         private string GetFARChapterTitle(ContentPath contentPath)
         {
-            var chapter = contentPath[1];
+            var chapter = contentPath[Constants.FARChapterIndex];
             var statement = "SELECT CHAPTERNAME, CHAPTERDESCRIPTION FROM FAR_CHAPTER WHERE PID=?";
             var record = persistence.RunQuery(statement, chapter).FirstOrDefault();
             if (record == null)

@@ -374,8 +374,8 @@ namespace FastFAR.Core.Services.Content
 
                 case DocumentType.AC:
                     // The library type is stored as a single DOCTYPE value, while the AC list
-                    // spans DOCTYPE 2, 3 and 4; All adds no filter.
-                    return $"AND (DOCTYPE=2 OR DOCTYPE=3 OR DOCTYPE=4)";
+                    // spans the AC, AD and TSO types; All adds no filter.
+                    return $"AND (DOCTYPE={(int)DocumentType.AC} OR DOCTYPE={(int)DocumentType.AD} OR DOCTYPE={(int)DocumentType.TSO})";
 
                 default:
                     return string.Empty;
@@ -447,7 +447,7 @@ namespace FastFAR.Core.Services.Content
 
         public string GetTitleByContentPath(ContentPath contentPath)
         {
-            if (contentPath.Count == 1)
+            if ((ALContentPath)contentPath.Count == ALContentPath.Root)
             {
                 switch (contentPath.Root)
                 {

@@ -99,8 +99,7 @@ namespace FastFAR.Common.Desktop
         {
             try
             {
-                var isUpdateAvailable = IsUpdateAvailable();
-                if (isUpdateAvailable)
+                if (IsUpdateAvailable())
                 {
                     var updateCaption = "Software update";
                     if (System.Windows.Forms.MessageBox.Show("A new version of FastFAR is available. Would you like to download it now?", updateCaption, System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Question) == System.Windows.Forms.DialogResult.Yes)

@@ -88,8 +88,6 @@ namespace FastFAR.Core
 
         public int GetMainDbVersion()
         {
-            int version = 0;
-
             if (ExistsMainDb)
             {
                 // Registers the default context on demand, so the version can be read before
@@ -104,7 +102,7 @@ namespace FastFAR.Core
                 return GetDbVersion(dateString);
             }
 
-            return version;
+            return 0;
         }
 
         public int GetPackageDbVersion()

@@ -267,7 +267,7 @@ namespace FastFAR.Common.Desktop.Views
                 {
                     var document = this.currentDocuments.First();
 
-                    var documentPath = this.documentService.GetDocumentPath(this.currentDocuments.First());
+                    var documentPath = this.documentService.GetDocumentPath(document);
                     this.ShowLocalDocument(documentPath, document.Name);
                 }
                 else if (this.contentService.ShouldShowDownloadDocument(this.currentDocuments))
@@ -288,7 +288,7 @@ namespace FastFAR.Common.Desktop.Views
 
             // Back means moving up one path level, not replaying history. For example "AVTOP/X/Y"
             // becomes "AVTOP/X". An empty result becomes the home root.
-            var previousPath = CommonLibrary.Extensions.EnumerableExtensions.DropLast(this.currentContentPath);
+            var previousPath = this.currentContentPath.DropLast();
             var backPath = previousPath.Count() == 0 ? "GOHOME" : string.Join("/", previousPath);
             this.ContentView_OnNodeSelected(backPath);
         }
@@ -520,7 +520,6 @@ namespace FastFAR.Common.Desktop.Views
                 return;
             }
 
-            var selectedPath = string.Empty;
             // The export runs while the dialog object is still in its using block; only a
             // confirmed, non-blank folder starts it.
             using (var fbd = new FolderBrowserDialog())
@@ -529,8 +528,7 @@ namespace FastFAR.Common.Desktop.Views
 
                 if (result == DialogResult.OK && !string.IsNullOrWhiteSpace(fbd.SelectedPath))
                 {
-                    selectedPath = fbd.SelectedPath;
-                    await this.ExportDocumentsAsync(selectedPath);
+                    await this.ExportDocumentsAsync(fbd.SelectedPath);
                 }
             }
         }

@@ -31,9 +31,7 @@ namespace FastFAR.Common.Desktop.Views
         /// </summary>
         public async void UpdatesView_Loaded()
         {
-            var updatesAvailable = await updateService.IsUpdatesAvailable();
-
-            if (updatesAvailable)
+            if (await updateService.IsUpdatesAvailable())
             {
                 base.ShowConfirmationDialog(
                     "Updates to FastFar are available.",

@@ -122,7 +122,7 @@ namespace FastFAR.Core.Services
         private string UrlFromAction(CloudAction action, Dictionary<string, string> parameters = null)
         {
             var sb = new StringBuilder()
-                .Append($"default.aspx")
+                .Append("default.aspx")
                 .Append("?action=" + this.GetActionString(action))
                 .Append("&email=" + Uri.EscapeDataString(this.userSettingsRepository.Email.ToHex()))
                 .Append("&groupid=" + Constants.GroupId)
@@ -149,8 +149,7 @@ namespace FastFAR.Core.Services
 
         private string GetActionString(CloudAction action)
         {
-            var actionStr = action.ToString();
-            return actionStr.ToLowerInvariant();
+            return action.ToString().ToLowerInvariant();
         }
     }
 }

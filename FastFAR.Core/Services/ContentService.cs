@@ -180,7 +180,7 @@ namespace FastFAR.Core.Services
                 foreach (DSGenericRecord record in records)
                 {
                     var sectionText = HighlightText(string.Format("{0}&nbsp; &nbsp;{1}", record["Section"], record["Description"].ToString().Truncate(60)), searchTerm);
-                    var description = string.Format("{0}/{1}/{2}/{3}", "FARTOP", record["CHAPTERID"], record["PartID"], record["PID"]); ;
+                    var description = string.Format("{0}/{1}/{2}/{3}", "FARTOP", record["CHAPTERID"], record["PartID"], record["PID"]);
 
                     sb.Append("<P><A class='content-reference-item' href='" + description + "'>Section &nbsp" + sectionText + "</A><BR>");
                     sb.Append("<P>" + HighlightText(record["Body"].ToString().Truncate(150), searchTerm) + "</P>");
@@ -280,7 +280,7 @@ namespace FastFAR.Core.Services
                 foreach (DSGenericRecord record in records)
                 {
                     var sectionText = HighlightText(string.Format("{0}&nbsp; &nbsp;{1}", record["Section"], record["Description"].ToString().Truncate(60)), searchTerm);
-                    var description = string.Format("{0}/{1}/{2}/{3}", "FARTOP", record["CHAPTERID"], record["PartID"], record["PID"]); ;
+                    var description = string.Format("{0}/{1}/{2}/{3}", "FARTOP", record["CHAPTERID"], record["PartID"], record["PID"]);
 
                     sb.Append("<P><A class='content-reference-item' href='" + description + "'>Section &nbsp" + sectionText + "</A><BR>");
                     sb.Append("<P>" + HighlightText(record["Body"].ToString().Truncate(150), searchTerm) + "</P>");
@@ -724,7 +724,7 @@ namespace FastFAR.Core.Services
             var sb = new StringBuilder();
             sb.AppendLine(GetCSS());
             sb.AppendLine("<div class='breadcrumb-container navigation'>");
-            sb.AppendFormat("<table style='position:relative; top:-5px;'><tr><td valign='top' style='width: 100px;'>");
+            sb.Append("<table style='position:relative; top:-5px;'><tr><td valign='top' style='width: 100px;'>");
 
             sb.Append("<div class='js-btn-back btn-breadrumb-arrow-back'></div>");
             sb.Append("<a href='GOHOME' class='content-reference-item breadcrump-home-icon home-icon'/>");

@@ -59,8 +59,7 @@ namespace FastFAR.Core.Services
 
         public bool IsAvailableLocally(Document document)
         {
-            var documentPath = GetDocumentPath(document);
-            return DSFile.Exists(documentPath);
+            return DSFile.Exists(GetDocumentPath(document));
         }
 
         public string GetDocumentPath(Document document, string selectedPath = "")

@@ -294,7 +294,7 @@ namespace FastFAR.Core.Services
                 return string.Empty;
             }
 
-            return string.Format("Part {0} - {1}", record["Part"], record["Description"]).ToString();
+            return string.Format("Part {0} - {1}", record["Part"], record["Description"]);
         }
 
         private string GetFARChapterTitle(ContentPath contentPath)

@@ -170,7 +170,7 @@ namespace FastFAR.Core.Services.Content
 
         public ReferenceItem GetContentItems(DocumentType documentType)
         {
-            var root = documentType == DocumentType.AviationLibrary ?
+            return documentType == DocumentType.AviationLibrary ?
                         new ReferenceItem()
                         {
                             Text = "Aviation Library",
@@ -184,8 +184,6 @@ namespace FastFAR.Core.Services.Content
                             Description = "TSOTOP",
                             Icon = "TSO"
                         };
-
-            return root;
         }
 
         public List<Document> UpdateDocumentDownloadStatus(List<Document> documents)
@@ -201,7 +199,6 @@ namespace FastFAR.Core.Services.Content
 
         private string GetTopNameByDocumentType(DocumentType documentType)
         {
-            var topName = string.Empty;
             switch (documentType)
             {
                 case DocumentType.AviationLibrary:

@@ -80,7 +80,7 @@ namespace FastFAR.Core.Services.Update
                     });
 
                     // decompress database file
-                    progressAction?.Invoke(UpdateStatus.Working, $"Replacing database...", -1);
+                    progressAction?.Invoke(UpdateStatus.Working, "Replacing database...", -1);
                     var unzipResult = Compression.UnzipFile(dataManager.UpdateZipName, dataManager.UpdateDbName);
                     if (unzipResult.IsFailure)
                     {
@@ -101,14 +101,14 @@ namespace FastFAR.Core.Services.Update
                 if (DSFile.Exists(dataManager.UpdateDbName))
                 {
                     // Replace the main database file with the updated file
-                    progressAction?.Invoke(UpdateStatus.Working, $"Replacing database...", -1);
+                    progressAction?.Invoke(UpdateStatus.Working, "Replacing database...", -1);
                     DSFile.Copy(dataManager.UpdateDbName, dataManager.MainDbName, overwrite: true);
                 }
 
                 try
                 {
                     // Remove temporary files
-                    progressAction?.Invoke(UpdateStatus.Working, $"Removing temporary files ...", -1);
+                    progressAction?.Invoke(UpdateStatus.Working, "Removing temporary files ...", -1);
                     // If temporary-file removal fails, the run reports Failed even though the main
                     // database was already replaced.
                     if (DSFile.Exists(dataManager.UpdateDbName))

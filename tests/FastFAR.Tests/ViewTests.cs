@@ -9,9 +9,9 @@ using Xunit;
 namespace FastFAR.Tests
 {
     /// <summary>
-    /// One test a job of the window, sending page events to the running program as its page does.
+    /// The window and its views, sending page events to the running program as its page does.
     /// </summary>
-    public class ViewJobsTests
+    public class ViewTests
     {
         private static string Open(string path) => "ContentView_OnNodeSelected [\"" + path + "\"]";
 

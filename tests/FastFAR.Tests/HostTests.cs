@@ -14,9 +14,9 @@ using Xunit;
 namespace FastFAR.Tests
 {
     /// <summary>
-    /// The jobs that reach the hosts, through the running program and the hosts' stand-in server.
+    /// What reaches the hosts, through the running program and the hosts' stand-in server.
     /// </summary>
-    public class HostJobsTests
+    public class HostTests
     {
         private static string Open(string path) => "ContentView_OnNodeSelected [\"" + path + "\"]";
 
